@@ -1,6 +1,3 @@
-using HWCommonTool.constant;
-using HWCommonTool.method;
-using HWCommonTool.tools;
 using HWFile.download.core.task;
 using JalviRix.bean;
 using JalviRix.common;

@@ -1,4 +1,3 @@
-using HWCommonTool.method;
 using JalviRix.bean;
 using JalviRix.common;
 using JalviRix.constant;

@@ -8,9 +8,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.IO;
 
-using HWCommonTool4CM;
 
-using Utility;
 
 
 namespace HWInstallProcess

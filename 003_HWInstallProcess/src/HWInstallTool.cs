@@ -1,8 +1,7 @@
 using Autodesk.RevitAddIns;
-using HWCommonTool.IniTool;
+using TorleTor.IniTool;
 using TorleTor.LogTool;
 using TorleTor.PathTool;
-using HWCommonTool.XMLTool;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -118,12 +117,12 @@ namespace HWInstallProcess
             DirectoryInfo dirInfo = new DirectoryInfo(revitAddinVersionPath);
             foreach (System.IO.FileInfo file in dirInfo.GetFiles("*.addin"))
             {
-                if (XMLUtility.GetAttributeValue(file.FullName, "AddInId").ToLower() == addinId.ToLower())
+                if (GetAddInAttributeValue(file.FullName, "AddInId").ToLower() == addinId.ToLower())
                 {
                     ClientVersionInfo info = new ClientVersionInfo();
                     info._productId = productId;
                     info._addInId = addinId;
-                    info._entryDllPath = XMLUtility.GetAttributeValue(file.FullName, "Assembly");
+                    info._entryDllPath = GetAddInAttributeValue(file.FullName, "Assembly");
                     if (File.Exists(info._entryDllPath))
                     {
                         info._rootPath = GetRootPathFromEntryDllPath(info._entryDllPath);

@@ -1,5 +1,3 @@
-using HWCommonTool.method;
-using HWCommonTool.tools;
 using JalviRix.bean;
 using JalviRix.common;
 using log4net;

@@ -1,4 +1,3 @@
-using HWCommonTool4CM;
 using JalviRix;
 using HWInstallProcess.api.bean;
 using HWInstallProcess.api.rest;

@@ -231,7 +231,7 @@ namespace BelraBex.Core.util
         /// </summary>
         /// <param name="appPoolName"></param>
         /// <param name="method">“Start"/"Stop"</param>
-        public static void ManageAppPoolRun(string appPoolName,string method,IProgress<string> progress)
+        public static void ManageAppPoolRun(string appPoolName,string method,IProgress<string> progress = null)
         {
             DirectoryEntry iisAppPool = null;
             string progressInfo = "";

@@ -1,4 +1,3 @@
-using HWCommonTool4CM.runtool;
 using log4net;
 using System;
 using System.IO;

@@ -26,10 +26,9 @@ namespace TorleTor.PathTool
                 {
                     foreach (string sNextFolder in folderNames)
                     {
-                        // Takes the last backslash-separated segment as the subfolder name, so the
-                        // destination mirrors the source layout one level at a time.
-                        string[] arrSplit = sNextFolder.Split('\\');
-                        string sFolderName = arrSplit[arrSplit.Length - 1];
+                        // Takes the last path segment as the subfolder name, so the destination
+                        // mirrors the source layout one level at a time.
+                        string sFolderName = Path.GetFileName(sNextFolder);
                         string destSubFolderName = Path.Combine(destFolderName, sFolderName);
                         if (!Directory.Exists(destSubFolderName))
                         {

@@ -229,6 +229,8 @@ namespace JalviRix.core.rest{
 
 			//基于资源(resource)发起REST请求
 			RestRequest request = new RestRequest();
+			//RestSharp 106.6起不再给请求设置序列化器，加密请求体时要用它把请求体对象转为json
+			request.JsonSerializer = new RestSharp.Serialization.Json.JsonSerializer();
 			request.DateFormat = DEFAULT_DATE_PARAMETER_FORMAT;
 			//添加一个共同的HEADER，允许服务端识别此请求是来自于自定义的REST请求处理器发出的请求的
 			request.AddHeader("X-Requested-With", X_REQUESTED_WITH);

@@ -167,8 +167,7 @@ namespace HWFile.download.core.task
                 else
                 {
 					//文件不存在（可能是目录不存在导致的）
-					int lastIndex = localPath2SaveFile.LastIndexOf("\\");
-					String dirPath = localPath2SaveFile.Substring(0, lastIndex);
+					String dirPath = System.IO.Path.GetDirectoryName(localPath2SaveFile);
 					if (!System.IO.Directory.Exists(dirPath))
 					{
 						System.IO.Directory.CreateDirectory(dirPath);

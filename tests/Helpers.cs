@@ -99,3 +99,100 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    /// <summary>
+    /// Folders made for a test outside the temp folder; on Dispose, each topmost folder that did not
+    /// exist before is deleted with all it holds.
+    /// </summary>
+    public class ScratchTree : IDisposable
+    {
+        private readonly List<string> created = new List<string>();
+
+        public string Create(string path)
+        {
+            string probe = path;
+            string topmostMissing = null;
+            while (!string.IsNullOrEmpty(probe) && !Directory.Exists(probe))
+            {
+                topmostMissing = probe;
+                probe = System.IO.Path.GetDirectoryName(probe);
+            }
+            if (topmostMissing != null)
+            {
+                created.Add(topmostMissing);
+            }
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        /// <summary>Records a folder that the code under test may make, to delete it if it does.</summary>
+        public void Expect(string path)
+        {
+            if (!Directory.Exists(path))
+            {
+                created.Add(path);
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (string folder in created)
+            {
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// A synchronization context that runs posted work at once and tells when the async void
+    /// operations started under it have completed.
+    /// </summary>
+    public class InlineContext : System.Threading.SynchronizationContext
+    {
+        private readonly System.Threading.ManualResetEventSlim idle = new System.Threading.ManualResetEventSlim(true);
+        private int operations;
+
+        public override void Post(System.Threading.SendOrPostCallback d, object state)
+        {
+            d(state);
+        }
+
+        public override void OperationStarted()
+        {
+            if (System.Threading.Interlocked.Increment(ref operations) == 1)
+            {
+                idle.Reset();
+            }
+        }
+
+        public override void OperationCompleted()
+        {
+            if (System.Threading.Interlocked.Decrement(ref operations) == 0)
+            {
+                idle.Set();
+            }
+        }
+
+        /// <summary>Starts the work under this context and waits until it and its async void calls are done.</summary>
+        public static void Run(Action work, int timeoutSeconds = 60)
+        {
+            InlineContext context = new InlineContext();
+            System.Threading.SynchronizationContext previous = Current;
+            SetSynchronizationContext(context);
+            try
+            {
+                work();
+            }
+            finally
+            {
+                SetSynchronizationContext(previous);
+            }
+            Assert.True(context.idle.Wait(TimeSpan.FromSeconds(timeoutSeconds)), "the work ends in time");
+        }
+    }
+}

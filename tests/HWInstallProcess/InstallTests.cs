@@ -143,7 +143,10 @@ namespace Tests.HWInstallProcess
                 Assert.False(HWInstallTool.IsInstallRevit());
                 Assert.False(HWInstallTool.IsHaveAddinDirectory());
 
-                registry.Create(@"SOFTWARE\Autodesk\Revit\2019\REVIT-05:0804").SetValue("ProductName", "Autodesk Revit 2019");
+                using (RegistryKey revit = registry.Create(@"SOFTWARE\Autodesk\Revit\2019\REVIT-05:0804"))
+                {
+                    revit.SetValue("ProductName", "Autodesk Revit 2019");
+                }
                 tree.Create(InstalledVersionTests.AddinsFolder);
 
                 Assert.True(HWInstallTool.IsInstallRevit());

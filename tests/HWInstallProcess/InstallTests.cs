@@ -176,9 +176,9 @@ namespace Tests.HWInstallProcess
                     {
                         Assert.True(HWInstallTool.IsRevitRunning());
                         HWInstallTool.TryStopBuildMasterProcess();
-                        HWInstallTool.TryStopOldBuildMasterProcess();
-
+                        // Mono reads a listed process's name lazily: let the killed one go before the next scan.
                         Assert.True(master.WaitForExit(5000));
+                        HWInstallTool.TryStopOldBuildMasterProcess();
                         Assert.True(oldMaster.WaitForExit(5000));
                         Assert.False(revit.HasExited);
                     }

@@ -187,6 +187,7 @@ namespace Tests.HWInstallProcess
                         foreach (Process process in new[] { revit, master, oldMaster }.Where(p => !p.HasExited))
                         {
                             process.Kill();
+                            process.WaitForExit();
                         }
                     }
                 }

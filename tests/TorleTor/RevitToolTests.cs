@@ -70,6 +70,7 @@ namespace Tests.TorleTor
                     finally
                     {
                         process.Kill();
+                        process.WaitForExit();
                     }
                 }
             }

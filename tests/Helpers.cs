@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Microsoft.Win32;
 using Xunit;
 
@@ -37,10 +38,51 @@ namespace Tests
 
     /// <summary>
     /// Creates HKLM keys for a test and deletes, on Dispose, each topmost key that did not exist before.
+    /// The keys named on construction are set aside for the test (the machine may have its own) and put back on Dispose.
     /// </summary>
     public class ScratchRegistry : IDisposable
     {
         private readonly List<string> created = new List<string>();
+        private readonly List<Action> putBack = new List<Action>();
+
+        public ScratchRegistry(params string[] setAside)
+        {
+            foreach (string path in setAside)
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path))
+                {
+                    if (key != null)
+                    {
+                        Save(key, path);
+                    }
+                }
+                Registry.LocalMachine.DeleteSubKeyTree(path, false);
+            }
+        }
+
+        private void Save(RegistryKey key, string path)
+        {
+            putBack.Add(() => Registry.LocalMachine.CreateSubKey(path).Close());
+            foreach (string name in key.GetValueNames())
+            {
+                object value = key.GetValue(name);
+                RegistryValueKind kind = key.GetValueKind(name);
+                putBack.Add(() =>
+                {
+                    using (RegistryKey restored = Registry.LocalMachine.CreateSubKey(path))
+                    {
+                        restored.SetValue(name, value, kind);
+                    }
+                });
+            }
+            foreach (string subKey in key.GetSubKeyNames())
+            {
+                using (RegistryKey child = key.OpenSubKey(subKey))
+                {
+                    Save(child, path + "\\" + subKey);
+                }
+            }
+        }
 
         public RegistryKey Create(string path)
         {
@@ -66,6 +108,7 @@ namespace Tests
             {
                 Registry.LocalMachine.DeleteSubKeyTree(key, false);
             }
+            putBack.ForEach(restore => restore());
         }
     }
 
@@ -104,11 +147,22 @@ namespace Tests
 {
     /// <summary>
     /// Folders made for a test outside the temp folder; on Dispose, each topmost folder that did not
-    /// exist before is deleted with all it holds.
+    /// exist before is deleted with all it holds. The folders named on construction are moved aside for
+    /// the test (the machine may have its own) and moved back on Dispose.
     /// </summary>
     public class ScratchTree : IDisposable
     {
         private readonly List<string> created = new List<string>();
+        private readonly Dictionary<string, string> setAside = new Dictionary<string, string>();
+
+        public ScratchTree(params string[] folders)
+        {
+            foreach (string folder in folders.Where(Directory.Exists))
+            {
+                setAside[folder] = folder + ".aside-" + Guid.NewGuid().ToString("N");
+                Directory.Move(folder, setAside[folder]);
+            }
+        }
 
         public string Create(string path)
         {
@@ -144,6 +198,10 @@ namespace Tests
                 {
                     Directory.Delete(folder, true);
                 }
+            }
+            foreach (KeyValuePair<string, string> folder in setAside)
+            {
+                Directory.Move(folder.Value, folder.Key);
             }
         }
     }

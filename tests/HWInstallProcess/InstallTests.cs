@@ -137,8 +137,8 @@ namespace Tests.HWInstallProcess
         [Fact]
         public void RevitAndAddInFolderArePresentOnlyWhenInstalled()
         {
-            using (ScratchTree tree = new ScratchTree())
-            using (ScratchRegistry registry = new ScratchRegistry())
+            using (ScratchTree tree = new ScratchTree(InstalledVersionTests.AddinsFolder))
+            using (ScratchRegistry registry = new ScratchRegistry(@"SOFTWARE\Autodesk\Revit"))
             {
                 Assert.False(HWInstallTool.IsInstallRevit());
                 Assert.False(HWInstallTool.IsHaveAddinDirectory());

@@ -21,7 +21,7 @@ namespace Tests.HWInstallProcess
         [Fact]
         public void OldVersionsAreFoundByTheAddInIdOfTheProductOncePerRoot()
         {
-            using (ScratchTree tree = new ScratchTree())
+            using (ScratchTree tree = new ScratchTree(AddinsFolder))
             using (ScratchFolder install = new ScratchFolder())
             {
                 string root = Path.Combine(install.Path, "建模大师V2.0");
@@ -47,7 +47,7 @@ namespace Tests.HWInstallProcess
         [Fact]
         public void AValidVersionNeedsItsEntryDllAndCarriesItsServers()
         {
-            using (ScratchTree tree = new ScratchTree())
+            using (ScratchTree tree = new ScratchTree(AddinsFolder))
             using (ScratchFolder install = new ScratchFolder())
             {
                 install.File(Path.Combine("config", "ServerInfo.ini"), "[ServerInfo]\nCommonServerDomain=files.example\n");

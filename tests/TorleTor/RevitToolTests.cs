@@ -17,7 +17,7 @@ namespace Tests.TorleTor
         [Fact]
         public void ProductsTakeTheirYearFromNameAddInFolderOrProductCode()
         {
-            using (ScratchRegistry registry = new ScratchRegistry())
+            using (ScratchRegistry registry = new ScratchRegistry(@"SOFTWARE\Autodesk\Revit"))
             {
                 using (RegistryKey byName = registry.Create(RevitKey + @"2019\REVIT-05:0409"))
                 {

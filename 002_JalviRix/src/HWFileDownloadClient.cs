@@ -46,7 +46,7 @@ namespace JalviRix
             // one task. A null FileUrl throws here, before the catch below.
             String urlKey = fileBasicInfo.FileUrl.Trim();
             // locker guards every read and write of fileDownTaskMap here, and this method only
-            // adds entries.
+            // adds entries; DownWithRery removes its entry when the download ends.
             lock (locker)
             { //锁
                 if (fileDownTaskMap.ContainsKey(urlKey))
@@ -60,12 +60,20 @@ namespace JalviRix
                 }
             }//释放锁
 
-            //如果以前已经下载过文件了，就直接返回不再下载
-            if (isTaskExit)
+            //同一URL正在下载时，等那次下载结束后再由本次调用下载（文件已完整下载好时会直接完成）
+            while (isTaskExit)
             {
-                // A repeated URL returns true without downloading, which is the same value a
-                // successful download returns.
-                return isTaskExit;
+                // A URL that is already being downloaded waits for that download to end and then
+                // takes its own turn, so true still means the file is at localPath2SaveFile.
+                await Task.Delay(100);
+                lock (locker)
+                {
+                    isTaskExit = fileDownTaskMap.ContainsKey(urlKey);
+                    if (!isTaskExit)
+                    {
+                        fileDownTaskMap.Add(urlKey, fileBasicInfo);
+                    }
+                }
             }
             #endregion
             try

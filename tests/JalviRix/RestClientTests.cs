@@ -1,11 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
 using System.Net;
 using System.Text;
+using System.Web;
 using JalviRix;
 using JalviRix.bean;
 using JalviRix.common;
+using JalviRix.core.rest;
 using JalviRix.fault;
+using JalviRix.security;
 using JalviRix.security.aes;
 using JalviRix.security.rsa;
 using Newtonsoft.Json;
@@ -107,6 +112,39 @@ namespace Tests.JalviRix
         }
 
         [Fact]
+        public void AnErrorStatusWithoutAFaultHeaderIsAFault()
+        {
+            using (TestHttpServer server = new TestHttpServer(context =>
+            {
+                if (context.Request.Url.AbsolutePath != "/s/info")
+                {
+                    context.Response.StatusCode = 500;
+                }
+                TestHttpServer.Answer(context, context.Request.Url.AbsolutePath == "/s/info" ? PlainServerInfo : "{\"method\":\"GET\"}");
+            }))
+            {
+                HWFaultException fault = Assert.Throws<HWFaultException>(() => HWRestClient.getInstance().ExecuteGet4Json<Echo>(server.Url, "/items"));
+
+                Assert.Contains("500", fault.FaultMessage);
+            }
+        }
+
+        [Fact]
+        public void FormPostValuesArriveUnchanged()
+        {
+            using (TestHttpServer server = new TestHttpServer(context => TestHttpServer.Answer(context, TestHttpServer.Body(context))))
+            using (HttpWebResponse response = HttpWebResponseUtil.CreatePostHttpResponse(server.Url + "/form",
+                new Dictionary<string, string> { { "q", "a&b=c + 100% 中" }, { "n", "1" } }, 5000, null, Encoding.UTF8, null))
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+            {
+                NameValueCollection form = HttpUtility.ParseQueryString(reader.ReadToEnd(), Encoding.UTF8);
+
+                Assert.Equal(new[] { "q", "n" }, form.AllKeys);
+                Assert.Equal("a&b=c + 100% 中", form["q"]);
+            }
+        }
+
+        [Fact]
         public void ARequestThatNeverConnectsIsANetworkErrorAfterTheRetries()
         {
             string closed = "http://127.0.0.1:" + TestHttpServer.FreePort();
@@ -156,6 +194,51 @@ namespace Tests.JalviRix
             }
         }
 
+        [Fact]
+        public void AnEncryptedAnswerIsCheckedWithTheServerInfoKeyNotWithTheKeyItCarries()
+        {
+            KeyValuePair<string, string> serverKeys = RSAUtil4CS.createRSAKey4DotNet(1024);
+            KeyValuePair<string, string> otherKeys = RSAUtil4CS.createRSAKey4DotNet(1024);
+            using (TestHttpServer server = new TestHttpServer(context =>
+            {
+                string path = context.Request.Url.AbsolutePath;
+                if (path == "/s/info")
+                {
+                    TestHttpServer.Answer(context, "{\"serverTime\":1,\"needEncryptRequest\":false,\"publicKey4URLSafe\":\"" + JavaKey4URLSafe(serverKeys.Key) + "\"}");
+                    return;
+                }
+                AnswerEncrypted(context, "{\"method\":\"GET\"}", path == "/genuine" ? serverKeys : otherKeys);
+            }))
+            {
+                Assert.Equal("GET", HWRestClient.getInstance().ExecuteGet4Json<Echo>(server.Url, "/genuine").method);
+                Assert.ThrowsAny<Exception>(() => HWRestClient.getInstance().ExecuteGet4Json<Echo>(server.Url, "/forged"));
+            }
+        }
+
+        private static string JavaKey4URLSafe(string xmlPublicKey)
+        {
+            return URLSafeBase64Util.encodeBase64String2SafeUrl(RSAUtil4CS.convertPublicKeyDotNet2Java(xmlPublicKey));
+        }
+
+        /// <summary>
+        /// What an encrypting server answers: "HWResponseBody" + RSA-encrypted AES key + "=" + AES-encrypted body,
+        /// "#" + its signature, the X-S-RCode check value and its public key in two halves in X-S-Public and X-S-Key.
+        /// </summary>
+        private static void AnswerEncrypted(HttpListenerContext context, string json, KeyValuePair<string, string> signerKeys)
+        {
+            string key = AESUitl4CS.getRandom16LengthString();
+            string signedPart = "HWResponseBody"
+                + URLSafeBase64Util.encodeBase64String2SafeUrl(RSAUtil4CS.encrypt(HWHTTPSecurityConfig.clientXmlPublicKey, key)) + "="
+                + URLSafeBase64Util.encodeBase64String2SafeUrl(AESUitl4CS.encrypt(json, key, key));
+            string instanceId = HWRestExecutor.HWREST_CLIENT_INSTANCE_ID;
+            string signerKey = JavaKey4URLSafe(signerKeys.Key);
+            context.Response.AppendHeader("X-S-RCode", URLSafeBase64Util.encodeBase64String2SafeUrl(Convert.ToBase64String(Encoding.UTF8.GetBytes(
+                instanceId + "#" + HWStringUtil.getMD5String(Encoding.UTF8, key + instanceId)))));
+            context.Response.AppendHeader("X-S-Public", "H" + signerKey.Substring(0, signerKey.Length / 2));
+            context.Response.AppendHeader("X-S-Key", "W" + signerKey.Substring(signerKey.Length / 2));
+            TestHttpServer.Answer(context, signedPart + "#" + URLSafeBase64Util.encodeBase64String2SafeUrl(RSAUtil4CS.sign(signerKeys.Value, signedPart)));
+        }
+
         /// <summary>
         /// What the server does with "HWRequestBody" + RSA-encrypted AES key + "=" + AES-encrypted body.
         /// </summary>
@@ -164,7 +247,7 @@ namespace Tests.JalviRix
             Assert.StartsWith("HWRequestBody", body);
             string[] parts = body.Substring("HWRequestBody".Length).Split('=');
             string key = RSAUtil4CS.decrypt(serverXmlPrivateKey, URLSafeBase64Util.decodeBase64SafeUrl2Base64String(parts[0]));
-            return AESUitl4CS.decrypt(URLSafeBase64Util.decodeBase64SafeUrl2Base64String(parts[1]), key, key).TrimEnd('\0');
+            return AESUitl4CS.decrypt(URLSafeBase64Util.decodeBase64SafeUrl2Base64String(parts[1]), key, key);
         }
     }
 }

@@ -47,8 +47,7 @@ namespace Tests.JalviRix
                 instanceId + "#" + HWStringUtil.getMD5String(Encoding.UTF8, key + instanceId))));
             Func<string, string> response = signed => signedPart + "#" + URLSafeBase64Util.encodeBase64String2SafeUrl(RSAUtil4CS.sign(serverKeys.Value, signed));
 
-            // The AES padding is zeros, which stay at the end of the text.
-            Assert.Equal("{\"ok\":true}", HWHTTPSecurity.decryptResponseBody(response(signedPart), HWHTTPSecurityConfig.clientXmlPrivateKey, serverKeys.Key, rCode).TrimEnd('\0'));
+            Assert.Equal("{\"ok\":true}", HWHTTPSecurity.decryptResponseBody(response(signedPart), HWHTTPSecurityConfig.clientXmlPrivateKey, serverKeys.Key, rCode));
             Exception badSignature = Assert.Throws<Exception>(() =>
                 HWHTTPSecurity.decryptResponseBody(response("something else"), HWHTTPSecurityConfig.clientXmlPrivateKey, serverKeys.Key, rCode));
             Assert.Contains("响应体签名校验失败", badSignature.Message);

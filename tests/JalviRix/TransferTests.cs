@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -16,16 +17,16 @@ namespace Tests.JalviRix
         private static readonly byte[] Content = Enumerable.Range(0, 300000).Select(i => (byte)(i * 7)).ToArray();
 
         /// <summary>Uploads and waits for the final report, which may come after the call returns.</summary>
-        private static HWFileUploadProgress Upload(string storageType, string upToken, string key, string file)
+        private static HWFileUploadProgress Upload(string storageType, string upToken, string key, string file, CancellationToken cancel = default(CancellationToken))
         {
             TaskCompletionSource<HWFileUploadProgress> finished = new TaskCompletionSource<HWFileUploadProgress>();
             HWFileUploadClient.getInstance().uploadAsync(storageType, upToken, key, file, new SyncProgress<HWFileUploadProgress>(progress =>
             {
                 if (progress.IsFinished)
                 {
-                    finished.TrySetResult(progress);
+                    finished.TrySetResult(new HWFileUploadProgress { IsFinished = true, IsSuccess = progress.IsSuccess, Hash = progress.Hash, Message = progress.Message });
                 }
-            }), CancellationToken.None).Wait();
+            }), cancel).Wait();
             Assert.True(finished.Task.Wait(TimeSpan.FromSeconds(30)), "the upload reports its end");
             return finished.Task.Result;
         }
@@ -44,6 +45,35 @@ namespace Tests.JalviRix
                 Assert.True(result.IsSuccess, result.Message);
                 Assert.Equal(QETag.calcETag(file), result.Hash);
                 Assert.Equal(Content, File.ReadAllBytes(Path.Combine(server.Folder, "models", "model.rvt")));
+            }
+        }
+
+        [Fact]
+        public void UploadToTheOwnServerReportsARefusalAnErrorStatusAndACancellation()
+        {
+            using (TestHttpServer server = new TestHttpServer(context =>
+            {
+                TestHttpServer.Body(context);
+                if (context.Request.Url.AbsolutePath == "/broken")
+                {
+                    context.Response.StatusCode = 500;
+                }
+                TestHttpServer.Answer(context, "{\"success\":false,\"message\":\"quota exceeded\"}");
+            }))
+            using (ScratchFolder local = new ScratchFolder())
+            {
+                string file = Path.Combine(local.Path, "model.rvt");
+                File.WriteAllBytes(file, Content);
+
+                HWFileUploadProgress refused = Upload("GaltariaLocal", server.Url + "/upload/model.rvt", "model.rvt", file);
+                HWFileUploadProgress broken = Upload("GaltariaLocal", server.Url + "/broken", "model.rvt", file);
+                HWFileUploadProgress cancelled = Upload("GaltariaLocal", server.Url + "/upload/model.rvt", "model.rvt", file, new CancellationToken(true));
+
+                Assert.False(refused.IsSuccess);
+                Assert.Contains("quota exceeded", refused.Message);
+                Assert.False(broken.IsSuccess);
+                Assert.False(cancelled.IsSuccess);
+                Assert.Equal("上传操作被取消", cancelled.Message);
             }
         }
 
@@ -153,6 +183,30 @@ namespace Tests.JalviRix
         }
 
         [Fact]
+        public void ACompressedAnswerIsStoredUncompressed()
+        {
+            using (TestHttpServer server = new TestHttpServer(context =>
+            {
+                context.Response.AddHeader("Content-Encoding", "gzip");
+                using (GZipStream gzip = new GZipStream(context.Response.OutputStream, CompressionMode.Compress, true))
+                {
+                    gzip.Write(Content, 0, Content.Length);
+                }
+            }))
+            using (ScratchFolder local = new ScratchFolder())
+            {
+                string plain = Path.Combine(local.Path, "plain.zip");
+                File.WriteAllBytes(plain, Content);
+                FileBasicInfo info = new FileBasicInfo { FileKey = "g.zip", Filename = "g.zip", FileSize = Content.Length, FileHash = QETag.calcETag(plain), FileUrl = server.Url + "/files/g.zip" };
+                string target = Path.Combine(local.Path, "g.zip");
+
+                Assert.True(Download(info, target, new List<FileDownResult>(), CancellationToken.None));
+
+                Assert.Equal(Content, File.ReadAllBytes(target));
+            }
+        }
+
+        [Fact]
         public void AHashMismatchEndsWithAnErrorAndSetsTheFileAside()
         {
             using (RunningPublishServer server = new RunningPublishServer())
@@ -172,7 +226,7 @@ namespace Tests.JalviRix
         }
 
         [Fact]
-        public void AUrlAlreadyBeingDownloadedIsNotFetchedAgain()
+        public void AUrlAlreadyBeingDownloadedWaitsForThatDownloadToEnd()
         {
             using (RunningPublishServer server = new RunningPublishServer())
             using (ScratchFolder local = new ScratchFolder())
@@ -183,9 +237,10 @@ namespace Tests.JalviRix
                 {
                     HWFileDownloadClient.fileDownTaskMap.Add(info.FileUrl, info);
                 }
+                Task<bool> waiting = HWFileDownloadClient.getInstance().DownAsync(info, target, null, CancellationToken.None);
                 try
                 {
-                    Assert.True(Download(info, target, new List<FileDownResult>(), CancellationToken.None));
+                    Assert.False(waiting.Wait(500), "the same URL is not downloaded twice at once");
                     Assert.False(File.Exists(target));
                 }
                 finally
@@ -195,6 +250,9 @@ namespace Tests.JalviRix
                         HWFileDownloadClient.fileDownTaskMap.Remove(info.FileUrl);
                     }
                 }
+
+                Assert.True(waiting.Wait(TimeSpan.FromSeconds(30)) && waiting.Result);
+                Assert.Equal(Content, File.ReadAllBytes(target));
             }
         }
 

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Web;
 using Org.BouncyCastle.Bcpg;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Security;
@@ -132,19 +133,19 @@ namespace JalviRix.common
             //如果需要POST数据
             if (!(parameters == null || parameters.Count == 0))
             {
-                // Keys and values are joined as a=1&b=2 without URL encoding, so values containing
-                // & or = change the parameter split.
+                // Keys and values are URL-encoded in requestEncoding and joined as a=1&b=2, so
+                // values containing &, =, +, % or spaces reach the server unchanged.
                 StringBuilder buffer = new StringBuilder();
                 int i = 0;
                 foreach (string key in parameters.Keys)
                 {
                     if (i > 0)
                     {
-                        buffer.AppendFormat("&{0}={1}", key, parameters[key]);
+                        buffer.AppendFormat("&{0}={1}", HttpUtility.UrlEncode(key, requestEncoding), HttpUtility.UrlEncode(parameters[key], requestEncoding));
                     }
                     else
                     {
-                        buffer.AppendFormat("{0}={1}", key, parameters[key]);
+                        buffer.AppendFormat("{0}={1}", HttpUtility.UrlEncode(key, requestEncoding), HttpUtility.UrlEncode(parameters[key], requestEncoding));
                     }
                     i++;
                 }

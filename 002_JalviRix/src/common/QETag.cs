@@ -52,7 +52,10 @@ namespace JalviRix.common
 
         private static byte[] sha1(byte[] data)
         {
-            return SHA1.Create().ComputeHash(data);
+            using (SHA1 sha1Hasher = SHA1.Create())
+            {
+                return sha1Hasher.ComputeHash(data);
+            }
         }
 
         /**

@@ -166,6 +166,12 @@ namespace JalviRix.core.rest{
 								log.Info("【" + request.Resource + "】请求失败，耗时【" + timeSpan.TotalMilliseconds + "】毫秒。（finally）");
 							}
 						}
+						//没有X-Fault-Name的错误状态码（如404、500）也是失败，不能当作成功返回默认数据
+						if (!restResponse.IsSuccessful)
+						{
+							log.Error("【" + request.Resource + "】响应状态码为【" + statusCode + "】，请求失败。");
+							throw new JalviRix.fault.HWFaultException(HWFaultName.WarnNotice, "服务器返回错误状态【" + (int)restResponse.StatusCode + "】。");
+						}
 						//执行成功了
 						DateTime dtEnd1 = DateTime.Now;
 						TimeSpan timeSpan1 = dtEnd1 - dtBegin;
@@ -302,18 +308,16 @@ namespace JalviRix.core.rest{
 							if (content.StartsWith("HWResponseBody"))
 							{
 
-								//在响应头中获取服务端的公钥，存储到服务器配置缓存中
+								//服务端的公钥取自此前获取的服务器信息，而不是此次响应头中自带的公钥（否则任何应答方都能用自己的密钥签名）
                                 if (serverXmlPublicKey == null)
                                 {
-									var x_s_key_parameter = resp.Headers.ToList().Find(x => string.Compare(x.Name.Trim(), "X-S-Public".Trim(), true) == 0);
-									String serverKeyHead = x_s_key_parameter.Value + "";
-									serverKeyHead = serverKeyHead.Substring(1);
-									var x_s_public_parameter = resp.Headers.ToList().Find(x => string.Compare(x.Name.Trim(), "X-S-Key".Trim(), true) == 0);
-									String serverKeyTail = x_s_public_parameter.Value + "";
-									serverKeyTail = serverKeyTail.Substring(1);
-									String serverPublicKey = URLSafeBase64Util.decodeBase64SafeUrl2Base64String(serverKeyHead + serverKeyTail);
+									ServerInfo serverInfo = HWHTTPSecurity.getServerInfo(serverDomainName);
+									if (serverInfo == null || string.IsNullOrEmpty(serverInfo.publicKey4URLSafe))
+									{
+										throw new Exception("HWHTTPSecurity异常：没有服务器信息中的公钥，无法校验加密的响应体！");
+									}
 									//保存此次和客户端对接的服务端的公钥信息
-									serverXmlPublicKey = RSAUtil4CS.convertPublicKeyJava2DotNet(serverPublicKey);
+									serverXmlPublicKey = RSAUtil4CS.convertPublicKeyJava2DotNet(URLSafeBase64Util.decodeBase64SafeUrl2Base64String(serverInfo.publicKey4URLSafe));
 								}
 
 								//响应头是否有加密后的响应体

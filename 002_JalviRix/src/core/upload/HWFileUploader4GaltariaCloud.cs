@@ -93,29 +93,37 @@ namespace JalviRix.core.upload
 
                     HWFileUploadReportUtil.ReportProgress(progress, fileUploadProgress);
 
-                    // 如果执行了取消操作，那么就认为上传完成了。
-                    if (cancel.IsCancellationRequested)
+                    // 如果执行了取消操作，那么就认为上传完成了。取消正在进行的上传；在事件里抛异常既取消不了上传，也没有人能接住。
+                    if (cancel.IsCancellationRequested && !fileUploadProgress.IsFinished)
                     {
                         fileUploadProgress.Message = "上传操作被取消";
                         fileUploadProgress.IsFinished = true;
                         HWFileUploadReportUtil.ReportProgress(progress, fileUploadProgress);
+                        client.CancelAsync();
                     }
-
-                    cancel.ThrowIfCancellationRequested();
                 };
 
                 // e.Result holds the response body bytes, decoded here as UTF-8 JSON. Any
                 // exception raised here, including one from reading e.Result, produces a finished,
-                // unsuccessful report before it is rethrown.
+                // unsuccessful report; it is not rethrown, since no caller could catch it here.
                 client.UploadFileCompleted += (sender, e) =>
                 {
                     try
                     {
+                        //已取消的上传在取消时已经报告过了
+                        if (e.Cancelled)
+                        {
+                            return;
+                        }
                         string result = System.Text.Encoding.UTF8.GetString(e.Result);
                         logger.Info("上传完成，响应为：\r\n" + result);
-                        // Success is taken from the absence of an exception. The success field of
-                        // the parsed result is not consulted.
+                        // The server's own success field decides; a failure answer is reported
+                        // with its message.
                         HWFileUploadResult fileUploadResult = HWJsonUtil.Deserialize<HWFileUploadResult>(result);
+                        if (!fileUploadResult.success)
+                        {
+                            throw new Exception(fileUploadResult.message);
+                        }
                             //如果上传成功，就把hash返回上去。
                         fileUploadProgress.Message = "上传成功";
                         fileUploadProgress.IsFinished = true;
@@ -132,8 +140,10 @@ namespace JalviRix.core.upload
                         fileUploadProgress.IsFinished = true;
 
                         HWFileUploadReportUtil.ReportProgress(progress, fileUploadProgress);
-
-                        throw ex;
+                    }
+                    finally
+                    {
+                        client.Dispose();
                     }
                 };
 
@@ -157,6 +167,7 @@ namespace JalviRix.core.upload
                     fileUploadProgress.IsFinished = true;
                     fileUploadProgress.Message = "网络错误，请检查你的网络！";
                     HWFileUploadReportUtil.ReportProgress(progress, fileUploadProgress);
+                    client.Dispose();
                     return;
                 }
 

@@ -81,7 +81,8 @@ namespace JalviRix.security.aes
                 ICryptoTransform cryptoTransform = rijndaelManaged.CreateDecryptor();
                 byte[] plainTextBytes = cryptoTransform.TransformFinalBlock(encryptTextBytes, 0, encryptTextBytes.Length);
 
-                return Encoding.UTF8.GetString(plainTextBytes);
+                //去掉Zeros填充补上的0字节，还原加密前的文本
+                return Encoding.UTF8.GetString(plainTextBytes).TrimEnd('\0');
             }
             catch (Exception e)
             {

@@ -191,6 +191,8 @@ namespace HWFile.download.core.task
 
                 HttpWebRequest req = (HttpWebRequest)System.Net.HttpWebRequest.Create(fileBasicInfo.FileUrl);
                 req.Headers.Add("Accept-Encoding", "gzip, deflate");
+                //声明了可接受压缩，就要解压服务器按此发回的gzip/deflate响应体，否则写入文件的是压缩后的数据
+                req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                 req.Accept = "*/*";
                 req.UserAgent = "hwclient";
                 //设置超时时间

@@ -2,6 +2,7 @@ using HWInstallProcess.api.rest;
 using HWInstallProcess.api.bean;
 using JalviRix;
 using JalviRix.bean;
+using TorleTor.LogTool;
 
 using System;
 using System.Collections.Generic;
@@ -142,9 +143,10 @@ namespace HWInstallProcess
 
         #region 下载文件
         /// <summary>
-        /// async void: the caller cannot await completion or see exceptions, and only
-        /// OperationCanceledException is caught per file. Files download one after another;
-        /// progress reports pass (list, bytes done over all files, total bytes, speed, time left).
+        /// async void: the caller cannot await completion or see exceptions, so every exception
+        /// is caught per file: a cancelled file is skipped, a failed one logged and skipped. Files
+        /// download one after another; progress reports pass (list, bytes done over all files,
+        /// total bytes, speed, time left).
         /// </summary>
         public static async void DownloadFiles(List<InstallVersionInfo> allInstallInfos,Action<List<InstallVersionInfo>, long, long, string, string> action)
         {
@@ -231,6 +233,12 @@ namespace HWInstallProcess
                 catch (OperationCanceledException ex)
                 {
                     // A cancelled file is skipped and the loop moves on to the next package.
+                    continue;
+                }
+                catch (Exception ex)
+                {
+                    //async void方法里的异常没有调用者能接住，会让进程崩溃：记录后继续下载下一个包
+                    HwLogTool.WriteExceptionLog(ex.Message, 0);
                     continue;
                 }
                 #endregion

@@ -173,6 +173,20 @@ namespace HWInstallProcess
                 }
                 try 
                 {
+                    if (!InstallNewVersion(dest, info._newVersion))
+                    {
+                        continue;
+                    }
+                }
+                catch (Exception e)
+                {
+                    HwLogTool.WriteExceptionLog(e.Message, 0);
+                    continue;
+                }
+
+                //新版本安装成功后才删除旧版本，安装失败时旧版本仍然可用
+                try 
+                {
                     if (!fromBuildingMaster || (info._iProductId != 6))
                     {
                         if (bDeleteOldVersion)
@@ -184,19 +198,6 @@ namespace HWInstallProcess
                 catch (Exception e)
                 {
                     HwLogTool.WriteExceptionLog(e.Message, 0);
-                }
-
-                try 
-                {
-                    if (!InstallNewVersion(dest, info._newVersion))
-                    {
-                        continue;
-                    }
-                }
-                catch (Exception e)
-                {
-                    HwLogTool.WriteExceptionLog(e.Message, 0);
-                    continue;
                 }
 
                 //删除相关的addin文件
@@ -283,7 +284,8 @@ namespace HWInstallProcess
 
             }
 
-            return true;
+            //有产品安装成功才算安装成功
+            return iChangeCount > 0;
         }
 
         #region 快捷方式
@@ -675,7 +677,7 @@ namespace HWInstallProcess
                 {
                     string fileName = Path.GetFileName(formFileName);
                     string toFileName = Path.Combine(toDir, fileName);
-                    File.Copy(formFileName, toFileName);
+                    File.Copy(formFileName, toFileName, true);
                 }
 
                 string[] fromDirs = Directory.GetDirectories(fromDir);
@@ -874,7 +876,8 @@ namespace HWInstallProcess
                 {
                     BMProcess = p;
                     BMProcess.Kill();
-                    return;
+                    //等进程真正退出，后面删除旧版本目录时文件不再被占用
+                    BMProcess.WaitForExit();
                 }
             }
             return;
@@ -1071,7 +1074,8 @@ namespace HWInstallProcess
 
                 DirectorySecurity dirSecurity = dir.GetAccessControl(AccessControlSections.All);
                 InheritanceFlags inherits = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
-                FileSystemAccessRule everyoneFileSystemAccessRule = new FileSystemAccessRule("Users", FileSystemRights.FullControl, inherits, PropagationFlags.None, AccessControlType.Allow);
+                //程序目录里是可执行文件和插件，普通用户只给读取和执行权限，不能替换其中的文件
+                FileSystemAccessRule everyoneFileSystemAccessRule = new FileSystemAccessRule("Users", FileSystemRights.ReadAndExecute, inherits, PropagationFlags.None, AccessControlType.Allow);
                 bool olde;
                 dirSecurity.ModifyAccessRule(AccessControlModification.Add, everyoneFileSystemAccessRule, out olde);
                 dir.SetAccessControl(dirSecurity);

@@ -40,12 +40,31 @@ namespace Tests.HWInstallProcess
                 info._localVersions.Add(new ClientVersionInfo { _productId = 2, _rootPath = Path.GetDirectoryName(old), _addInId = InstalledVersionTests.ModelingAddInId });
                 string dest = Path.Combine(work.Path, "dest");
 
-                Assert.True(HWInstallTool.InstallVersionsAsync(dest, new List<InstallVersionInfo> { info }).Result);
+                // The package has no .addin file to register, so no product counts as installed.
+                Assert.False(HWInstallTool.InstallVersionsAsync(dest, new List<InstallVersionInfo> { info }).Result);
 
                 Assert.Equal(Path.Combine(dest, "建模大师（建筑）V2.1"), info._newVersion._installDestPath);
                 Assert.Equal("dll", File.ReadAllText(Path.Combine(info._newVersion._installDestPath, "2019", "TransMasterEntry.dll")));
                 Assert.Equal("2.1.0", HWInstallTool.GetProductVersion(info._newVersion._installDestPath));
                 Assert.False(Directory.Exists(Path.GetDirectoryName(old)));
+            }
+        }
+
+        [Fact]
+        public void AFailedInstallKeepsTheOldVersionAndReportsTheFailure()
+        {
+            using (ScratchTree tree = new ScratchTree())
+            using (ScratchFolder work = new ScratchFolder())
+            {
+                tree.Expect(MenuRoot);
+                InstallVersionInfo info = new InstallVersionInfo(2);
+                info._newVersion = new NewVersionInfo { _productName = "建模大师（建筑）", _versionName = "2.1.0", _downloadZipLocalPath = Path.Combine(work.Path, "missing.zip") };
+                string old = work.File(Path.Combine("建模大师V2.0", "old.dll"));
+                info._localVersions.Add(new ClientVersionInfo { _productId = 2, _rootPath = Path.GetDirectoryName(old), _addInId = InstalledVersionTests.ModelingAddInId });
+
+                Assert.False(HWInstallTool.InstallVersions(Path.Combine(work.Path, "dest"), new List<InstallVersionInfo> { info }));
+
+                Assert.True(File.Exists(old));
             }
         }
 

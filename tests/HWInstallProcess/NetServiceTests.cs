@@ -98,6 +98,12 @@ namespace Tests.HWInstallProcess
                     return info;
                 }).ToList();
                 HWInstallNetService.ApplyDownloadUrl(all);
+                // A product whose URL request failed (ApplyDownloadUrl leaves no URL): its download fails,
+                // and the others still download.
+                InstallVersionInfo noUrl = new InstallVersionInfo(3);
+                noUrl._newVersion._applyFileKey = "packages/" + Guid.NewGuid().ToString("N") + ".zip";
+                noUrl._newVersion._applyVersionUrl = null;
+                all.Insert(0, noUrl);
                 List<long> done = new List<long>();
                 List<long> totals = new List<long>();
                 try
@@ -112,7 +118,8 @@ namespace Tests.HWInstallProcess
                     Assert.Contains(120000L, done);
                     Assert.Equal(200000, done.Last());
                     Assert.Equal(done.OrderBy(d => d), done);
-                    Assert.All(all, info => Assert.Equal(info._newVersion._fileSize, new FileInfo(info._newVersion._downloadZipLocalPath).Length));
+                    Assert.False(File.Exists(noUrl._newVersion._downloadZipLocalPath));
+                    Assert.All(all.Skip(1), info => Assert.Equal(info._newVersion._fileSize, new FileInfo(info._newVersion._downloadZipLocalPath).Length));
                 }
                 finally
                 {

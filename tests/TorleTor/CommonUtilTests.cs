@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using TorleTor.CommonUtil;
 using TorleTor.Internet;
@@ -41,7 +43,11 @@ namespace Tests.TorleTor
         public void HashesEncodingAndMachineIdentity()
         {
             Assert.Equal("900150983cd24fb0d6963f7d28e17f72", HWMD5.HashString("abc"));
-            Assert.Equal("%61%a%e4%b8%ad", CommonTool.UrlEncode("a\n中"));
+            Assert.Equal("%61%0a%e4%b8%ad", CommonTool.UrlEncode("a\n中"));
+            string[] texts = Enumerable.Range(0, 5000).Select(i => "text " + i).ToArray();
+            string[] hashes = new string[texts.Length];
+            Parallel.For(0, texts.Length, i => hashes[i] = HWMD5.HashString(texts[i]));
+            Assert.Equal(texts.Select(text => HWMD5.HashString(text)), hashes);
             Assert.NotEqual("", NetUtil.getLocalIP());
             Assert.Equal(Environment.MachineName, HWHardwareCodeUtil.getComputerName());
         }

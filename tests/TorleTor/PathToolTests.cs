@@ -88,13 +88,13 @@ namespace Tests.TorleTor
             using (ScratchFolder source = new ScratchFolder())
             using (ScratchFolder target = new ScratchFolder())
             {
-                source.File("a.txt", "new");
-                target.File("a.txt", "old");
+                source.File(Path.Combine("sub", "a.txt"), "new");
+                target.File(Path.Combine("sub", "a.txt"), "old");
 
                 Assert.NotEqual("", FolderHelper.CopyFun(source.Path, target.Path));
-                Assert.Equal("old", File.ReadAllText(Path.Combine(target.Path, "a.txt")));
+                Assert.Equal("old", File.ReadAllText(Path.Combine(target.Path, "sub", "a.txt")));
                 Assert.Equal("", FolderHelper.CopyFun(source.Path, target.Path, true));
-                Assert.Equal("new", File.ReadAllText(Path.Combine(target.Path, "a.txt")));
+                Assert.Equal("new", File.ReadAllText(Path.Combine(target.Path, "sub", "a.txt")));
             }
         }
 

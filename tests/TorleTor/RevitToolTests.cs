@@ -66,6 +66,8 @@ namespace Tests.TorleTor
                     try
                     {
                         Assert.Contains(RevitTool.GetAllRunningRevit(), p => p.Id == process.Id);
+                        // Its major version (0 here) is no match for 2021, which only contains it.
+                        Assert.Null(RevitTool.GetRunningRevit("2021"));
                     }
                     finally
                     {
@@ -99,12 +101,14 @@ namespace Tests.TorleTor
                 folder.File("proj.12345.rvt");
                 folder.File("other.0099.rvt");
                 folder.File("proj.0077.rfa");
+                string copy = folder.File("proj.copy.rvt");
 
                 Assert.Equal(newest, RevitTool.SearchNewestRevitBackFile(project));
                 RevitTool.DeleteLastRevitBackFile(project);
                 Assert.False(File.Exists(newest));
                 Assert.Equal(Path.Combine(folder.Path, "proj.0001.rvt"), RevitTool.SearchNewestRevitBackFile(project));
                 Assert.Equal("", RevitTool.SearchNewestRevitBackFile(Path.Combine(folder.Path, "none.rvt")));
+                Assert.True(File.Exists(copy));
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace TorleTor.CommonUtil
 {
@@ -13,9 +14,10 @@ namespace TorleTor.CommonUtil
             // The output is whatever the command prints, so the check depends on the console
             // language and format of that listing.
             string result = runcmd("net localgroup administrators");//返回本地管理员
-            // This is a plain substring match, so a user name that appears inside a longer member
-            // name also counts as a match.
-            if (result.IndexOf(System.Environment.UserName) >= 0)//用户名是否存在
+            // A member line must be the user name itself, or a domain name and the user name, so a
+            // user name inside a longer member name or the header text is no match.
+            string userName = System.Environment.UserName;
+            if (result.Split(new[] { '\r', '\n' }).Any(line => line.Trim().Equals(userName, StringComparison.OrdinalIgnoreCase) || line.Trim().EndsWith("\\" + userName, StringComparison.OrdinalIgnoreCase)))//用户名是否存在
             {
                 return true;
             }
@@ -38,6 +40,8 @@ namespace TorleTor.CommonUtil
             p.StartInfo.CreateNoWindow = true;
             p.Start();
             string result = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            p.Close();
             return result;
         }
     }

@@ -18,7 +18,7 @@ namespace TorleTor.CommonUtil
                 {
                     return;
                 }
-                if (!url.StartsWith("http://"))
+                if (!url.StartsWith("http://") && !url.StartsWith("https://"))
                     url = "http://" + url;
                 Process.Start(url);//甬系统默认的浏览器打开url页面
             }
@@ -40,9 +40,8 @@ namespace TorleTor.CommonUtil
             byte[] bytes = Encoding.UTF8.GetBytes(str);
             for (int i = 0; i < bytes.Length; i++)
             {
-                // Convert.ToString with base 16 gives no leading zero: byte 0x0A becomes "%a"
-                // rather than "%0a".
-                builder.Append("%" + Convert.ToString(bytes[i], 16));
+                // Two hex digits for every byte, so byte 0x0A becomes "%0a".
+                builder.Append("%" + bytes[i].ToString("x2"));
             }
             return builder.ToString();
         }

@@ -113,7 +113,9 @@ namespace TorleTor.CommonUtil
                     try
                     {
                         string hardInfo = getHardwareInfo();
-                        string hardCode = getHash(hardInfo);
+                        // No hardware information gives no code (rather than the hash of empty
+                        // text), so the next call tries again.
+                        string hardCode = string.IsNullOrEmpty(hardInfo) ? "" : getHash(hardInfo);
                         _hardCode = hardCode;
                     }
                     catch (Exception ex)
@@ -180,8 +182,8 @@ namespace TorleTor.CommonUtil
                     {
                         Monitor.Exit(locker4HardInfo);
                         MessageBox.Show("获取硬件信息发生异常");
-                        // On failure the empty string is returned to getHardwareCode, which hashes
-                        // it rather than treating it as an error.
+                        // On failure the empty string is returned to getHardwareCode, which then
+                        // gives no code.
                         return "";
                     }
                 }
@@ -253,9 +255,8 @@ namespace TorleTor.CommonUtil
             ManagementObjectCollection moc = mClass.GetInstances();
             foreach (ManagementObject mo in moc)
             {
-                // A disk without a Model value makes ToString throw, and the whole fingerprint
-                // fails.
-                string model = mo["Model"].ToString().Trim().ToLower();
+                // A disk without a Model value counts as a model of empty text.
+                string model = Convert.ToString(mo["Model"]).Trim().ToLower();
                 // Drives whose model contains "usb" are skipped so that plugging in removable
                 // storage does not change the code.
                 if (model.IndexOf("usb") == -1)//硬盘且非USB

@@ -10,7 +10,7 @@ namespace TorleTor.CommonUtil
     {
         /// <summary>
         /// A single shared MD5 instance serves every call; HashAlgorithm instances are not safe for
-        /// concurrent ComputeHash calls on different threads.
+        /// concurrent ComputeHash calls on different threads, so each call holds its lock.
         /// </summary>
         private static MD5 md5 = MD5CryptoServiceProvider.Create();
 
@@ -43,7 +43,11 @@ namespace TorleTor.CommonUtil
         public static string HashString(System.Text.Encoding encode, string sourceString)
         {
             // A null encoding or source string throws from here; nothing catches it.
-            byte[] t = md5.ComputeHash(encode.GetBytes(sourceString));//对字符串进行计算并返回字节数组
+            byte[] t;
+            lock (md5)
+            {
+                t = md5.ComputeHash(encode.GetBytes(sourceString));//对字符串进行计算并返回字节数组
+            }
             StringBuilder sBuilder = new StringBuilder();
             //逐个字节进行处理
             for (int i = 0; i < t.Length; i++)

@@ -35,11 +35,13 @@ namespace TorleTor.LogTool
                     var writerFilePath = Path.Combine(_rootPath, "ExceptionLog.log");
                     // Opened in append mode; each entry gets a millisecond timestamp and a
                     // trailing blank line.
-                    var writerException = new StreamWriter(writerFilePath, true);
-                    writerException.WriteLine(String.Format("[{0}] {1}", currentTimeLabel, str));
-                    writerException.WriteLine();
-                    writerException.Flush();
-                    writerException.Close();
+                    // The using block closes the file even when a write fails.
+                    using (var writerException = new StreamWriter(writerFilePath, true))
+                    {
+                        writerException.WriteLine(String.Format("[{0}] {1}", currentTimeLabel, str));
+                        writerException.WriteLine();
+                        writerException.Flush();
+                    }
                 }
             }
             catch (Exception e)

@@ -34,7 +34,11 @@ namespace TorleTor.PathTool
                         {
                             Directory.CreateDirectory(destSubFolderName);
                         }
-                        CopyFun(sNextFolder, destSubFolderName, overwrite, arrExtenion);
+                        string strSubError = CopyFun(sNextFolder, destSubFolderName, overwrite, arrExtenion);
+                        if (strSubError != "")
+                        {
+                            return strSubError;
+                        }
                     }
                 }
                 string[] fileNames = Directory.GetFiles(sourceFolderName);

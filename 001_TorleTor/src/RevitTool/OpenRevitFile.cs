@@ -64,8 +64,7 @@ namespace TorleTor.RevitTool
                 //使用指定revit版本打开
                 openRevitVersion = revitVersion;
             }
-            // Matching is by substring against the process major version, so the version string
-            // must contain it.
+            // Matching is by the process major version, which the version string must end with.
             Process revit = RevitTool.GetRunningRevit(openRevitVersion);
             if (revit != null)
             {
@@ -78,9 +77,12 @@ namespace TorleTor.RevitTool
                 // it through its shell association from the Revit install folder.
                 revit.StartInfo.FileName = strNewProjPath;
                 RevitProductInfo info = RevitTool.GetRevitProductInfo(openRevitVersion);
-                // info can be null here if the running Revit's version is not among the detected
-                // products.
-                revit.StartInfo.WorkingDirectory = info.InstallLocation;
+                // info is null if the running Revit's version is not among the detected products;
+                // the file then opens without a working directory.
+                if (info != null)
+                {
+                    revit.StartInfo.WorkingDirectory = info.InstallLocation;
+                }
                 revit.Start();
             }
             else

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using Autodesk.RevitAddIns;
 using Microsoft.Win32;
@@ -180,9 +181,19 @@ namespace TorleTor.RevitTool
       {
         if (p.ProcessName.ToLower() == "revit")
         {
-          // Reading MainModule can throw for processes of another bitness or access level.
-          string currVersion = p.MainModule.FileVersionInfo.ProductMajorPart.ToString();
-          if (revitVersion.Contains(currVersion))
+          // Reading MainModule can throw for processes of another bitness or access level; such
+          // a process is passed over.
+          string currVersion;
+          try
+          {
+            currVersion = p.MainModule.FileVersionInfo.ProductMajorPart.ToString();
+          }
+          catch (Exception)
+          {
+            continue;
+          }
+          // 2021 ends with 21 (Revit 2021's major version) but not with 20 (Revit 2020's).
+          if (revitVersion.EndsWith(currVersion))
           {
             return p;
           }
@@ -255,7 +266,8 @@ namespace TorleTor.RevitTool
           if (lastPeriod >= 0)
           {
             strTempName = strTempName.Substring(0, lastPeriod);
-            if (strTempName.Length == 4)
+            // Only four digits make a backup number, so a file like proj.copy.rvt is no backup.
+            if (strTempName.Length == 4 && strTempName.All(char.IsDigit))
             {
               if (strMaxBack.CompareTo(strTempName) < 0)
               {

@@ -26,13 +26,13 @@ namespace TorleTor.RevitTool
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            // At most three buttons exist; with more than three versions the buttons keep no
-            // labels, and with none the dialog is left unchanged.
-            if (_validVersions.Count == 3)
+            // At most three buttons exist; with more than three versions they show the newest
+            // three, and with none the dialog is left unchanged.
+            if (_validVersions.Count >= 3)
             {
-                Button1.Content = "Revit" + _validVersions[2];
-                Button2.Content = "Revit" + _validVersions[1];
-                Button3.Content = "Revit" + _validVersions[0];
+                Button1.Content = "Revit" + _validVersions[_validVersions.Count - 1];
+                Button2.Content = "Revit" + _validVersions[_validVersions.Count - 2];
+                Button3.Content = "Revit" + _validVersions[_validVersions.Count - 3];
             }
             else if (_validVersions.Count == 2)
             {

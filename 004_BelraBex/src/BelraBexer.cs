@@ -323,9 +323,10 @@ namespace BelraBex
 
             #region 等待revit server安装界面窗口关闭（最长等待24小时）
             // Waits up to second2WaitRevitServerSetupComplete (86400 s, i.e. 24 hours) for the
-            // wizard window. This is the step that blocks until the vendor installation finishes,
-            // so RSN.ini and the module copy below run only after it.
-            revitServerSetupPtr = await Task.Run(() => HWSetupWindow.DetectNativeRevitServerSetupWndh(revitServerSetupClass, revitServerSetupTitle, second2WaitRevitServerSetupComplete));
+            // wizard window to close. This is the step that blocks until the vendor installation
+            // finishes, so RSN.ini and the module copy below run only after it; the closed window
+            // gives IntPtr.Zero, which EmbedWindow passes over.
+            revitServerSetupPtr = await Task.Run(() => HWSetupWindow.WaitNativeRevitServerSetupWndhClosed(revitServerSetupPtr, second2WaitRevitServerSetupComplete));
             HWSetupWindow.EmbedWindow(revitServerWindowsFormsHost, _revitServerSetupParentPanel, revitServerSetupPtr);
             #endregion
             #region 在本机上创建RSN.ini
@@ -727,8 +728,14 @@ namespace BelraBex
                 StreamWriter sr = null;
                 try
                 {
+                    //原文件最后一行没有换行时先换行，免得新条目接在最后一个服务器地址后面
+                    string rsnText = fileMode == FileMode.Append ? File.ReadAllText(configFullPath) : "";
                     fileStream = new FileStream(configFullPath, fileMode, FileAccess.Write);
                     sr = new StreamWriter(fileStream);
+                    if (rsnText != "" && !rsnText.EndsWith("\n"))
+                    {
+                        sr.WriteLine();
+                    }
                     sr.WriteLine("localhost");
                 }
                 catch (Exception ex)
@@ -854,6 +861,7 @@ namespace BelraBex
             }
             catch (Exception e)
             {
+                success = false;
                 tip = "拷贝模块过程发出错误：" + e.Message;
                 ReportProgress(installProgress, tip);
                 System.Windows.MessageBox.Show(tip);

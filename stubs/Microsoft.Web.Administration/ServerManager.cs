@@ -20,7 +20,7 @@ namespace Microsoft.Web.Administration
         Unknown
     }
 
-    public class ServerManager
+    public class ServerManager : IDisposable
     {
         public ServerManager()
         {
@@ -34,6 +34,11 @@ namespace Microsoft.Web.Administration
         }
 
         public List<Site> Sites { get; private set; }
+
+        /// <summary>Holds no handle here: each state is read from and written to the sites file at once.</summary>
+        public void Dispose()
+        {
+        }
     }
 
     public class Site

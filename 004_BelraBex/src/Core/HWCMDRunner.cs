@@ -47,9 +47,10 @@ namespace BelraBex.Core {
                 logger.Info(msg);
                 return msg;
             }
-            // Fixed to the Framework folder (not Framework64) of the v4.0.30319 runtime. The -i
-            // switch is appended to the same string because the whole line is typed into cmd.exe.
-            String regFullPath = Path.Combine(Environment.GetEnvironmentVariable("windir"), "Microsoft.NET", "Framework", "v4.0.30319", "aspnet_regiis.exe");
+            // The Framework64 folder on a 64-bit system (its IIS app pools are 64-bit), else Framework,
+            // of the v4.0.30319 runtime. The -i switch is appended to the same string because the
+            // whole line is typed into cmd.exe.
+            String regFullPath = Path.Combine(Environment.GetEnvironmentVariable("windir"), "Microsoft.NET", Environment.Is64BitOperatingSystem ? "Framework64" : "Framework", "v4.0.30319", "aspnet_regiis.exe");
             regFullPath += " -i";
             Execute(installProgress, regFullPath, out msg);
             logger.Info("【HWCMDRunner->Run_aspnet_regiis_4_Win7命令运行结果为】：\r\n" + msg);
@@ -259,7 +260,14 @@ output.ToLower().Contains("Restart Windows to complete this operation".ToLower()
                 pro.StartInfo.RedirectStandardOutput = true;
                 pro.StartInfo.RedirectStandardError = true;
                 pro.StartInfo.CreateNoWindow = true;
+                //标准错误也要读走：记入日志，输出多时也不会卡住子进程
+                pro.ErrorDataReceived += (sender, e) => {
+                    if (!String.IsNullOrEmpty(e.Data)) {
+                        logger.Error("--------命令错误输出:" + e.Data);
+                    }
+                };
                 pro.Start();
+                pro.BeginErrorReadLine();
                 pro.StandardInput.WriteLine(cmd);
                 pro.StandardInput.AutoFlush = true;
                 StringBuilder sb = new StringBuilder();

@@ -92,10 +92,8 @@ namespace BelraBex.Core {
                             // unlike the lower-cased substring test in HWCMDRunner.
                             if (_featureNameSet2RunRevitServer.Contains(feature.FeatureName)) {
                                 /// 检测需要在系统中加载使能的特征列表
-                                if (feature.State.Equals(DismPackageFeatureState.Staged)) {
-                                    // Dictionary.Add throws if the same feature name comes from a
-                                    // second package. The outer catch then returns only the
-                                    // entries added before that point.
+                                // A feature that a later package lists again keeps the first package.
+                                if (feature.State.Equals(DismPackageFeatureState.Staged) && !featuresOut.ContainsKey(feature.FeatureName)) {
                                     featuresOut.Add(feature.FeatureName, packageName);
                                     logger.Info(feature.FeatureName + ":" + feature.State.ToString() + ",packageName:" + packageName);
                                     sb.Append(feature.FeatureName + "->" + packageName);

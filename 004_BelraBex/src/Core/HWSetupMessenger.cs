@@ -89,9 +89,10 @@ namespace BelraBex.Core
             string childControlClass2 = "Button";
             string childControlText2 = "下一步";
             IntPtr controlWndh2 = HWWin32API.FindWindowEx(revitServerSetupWndh, IntPtr.Zero, childControlClass2, childControlText2);
-            // Only WM_ENABLE is sent to the next button here; it is not clicked. Advancing to the
-            // next page is left to SendClickMessageOnNextStepButtionAfterIAccept.
-            HWWin32API.SendMessage(controlWndh2, HWWin32API.WM_ENABLE, new IntPtr(1), "0");
+            // The next button is only enabled here (WM_ENABLE alone would just notify it); it is
+            // not clicked. Advancing to the next page is left to
+            // SendClickMessageOnNextStepButtionAfterIAccept.
+            HWWin32API.EnableWindow(controlWndh2, true);
         }
 
         /// <summary>
@@ -182,11 +183,13 @@ namespace BelraBex.Core
             childControlWndh = HWWin32API.FindWindowEx(controlWndh, childControlWndh, null, null);
             IntPtr childChildControlWndh = HWWin32API.FindWindowEx(childControlWndh, IntPtr.Zero, null, null);
             IntPtr hostControlWndh = HWWin32API.FindWindowEx(childChildControlWndh, IntPtr.Zero, "Button", "主机");
-            //取消安装主机角色
-            HWWin32API.SendMessage(hostControlWndh, HWWin32API.BM_GETCHECK, new IntPtr(0), "0");
-            HWWin32API.PostMessage(hostControlWndh, HWWin32API.VM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
-            HWWin32API.SendMessage(hostControlWndh, HWWin32API.BM_SETSTATE, new IntPtr(1), "0");
-            HWWin32API.PostMessage(hostControlWndh, HWWin32API.VM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
+            //取消安装主机角色：只有勾选着（BM_GETCHECK为1）才点击，没勾选时点击反而会勾选上
+            if (HWWin32API.SendMessage(hostControlWndh, HWWin32API.BM_GETCHECK, new IntPtr(0), "0") == 1)
+            {
+                HWWin32API.PostMessage(hostControlWndh, HWWin32API.VM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
+                HWWin32API.SendMessage(hostControlWndh, HWWin32API.BM_SETSTATE, new IntPtr(1), "0");
+                HWWin32API.PostMessage(hostControlWndh, HWWin32API.VM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
+            }
         }
 
         /// <summary>

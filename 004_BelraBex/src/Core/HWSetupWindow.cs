@@ -55,6 +55,27 @@ namespace BelraBex.Core {
             return result;
         }
         /// <summary>
+        /// 等待原生Revit Server安装程序主窗口关闭，关闭后返回IntPtr.Zero
+        /// </summary>
+        /// <param name="revitServerSetupWndh">安装程序主窗口的句柄</param>
+        /// <param name="second2Wait">最长等待时间，单位s</param>
+        /// <returns></returns>
+        public static IntPtr WaitNativeRevitServerSetupWndhClosed(IntPtr revitServerSetupWndh, int second2Wait) {
+            // Polls IsWindow every 10 ms, which also sees the window while it is embedded in the
+            // panel, and throws after second2Wait seconds like DetectNativeRevitServerSetupWndh.
+            int ms = 0;
+            while (HWWin32API.IsWindow(revitServerSetupWndh)) {
+                System.Threading.Thread.Sleep(10);
+                ms += 10;
+                if (ms > 1000 * second2Wait) {
+                    String msg = "蓝石模型服务器安装过程发生异常：请关闭安装程序，重新运行安装程序，尝试重新安装！！！";
+                    logger.Error(msg);
+                    throw new Exception(msg);
+                }
+            }
+            return IntPtr.Zero;
+        }
+        /// <summary>
         /// 嵌入原生Revit Server安装程序程序主窗口
         /// </summary>
         /// <param name="revitServerWindowsFormsHost">存储revit server安装程序的WindowsFormsHost控件</param>

@@ -144,5 +144,12 @@ namespace BelraBex.Core
         [DllImport("user32", EntryPoint = "IsWindowEnabled")]
         public static extern bool IsWindowEnabled(IntPtr hwnd);
         #endregion End of #region 检测窗口是否激活
+        #region 检测窗口是否存在、启用窗口
+        [DllImport("user32", EntryPoint = "IsWindow")]
+        public static extern bool IsWindow(IntPtr hwnd);
+
+        [DllImport("user32", EntryPoint = "EnableWindow")]
+        public static extern bool EnableWindow(IntPtr hwnd, bool bEnable);
+        #endregion
     }
 }

@@ -165,14 +165,15 @@ namespace BelraBex.Core.util
         {
             try
             {
-                ServerManager manager = new ServerManager();
-
-                // Matched by the exact site name "Default Web Site"; if it is absent nothing
-                // happens, and errors are only logged.
-                Site foundSite = manager.Sites.FirstOrDefault(s => s.Name == "Default Web Site");
-                if (foundSite != null)
+                using (ServerManager manager = new ServerManager())
                 {
-                    foundSite.Stop();
+                    // Matched by the exact site name "Default Web Site"; if it is absent nothing
+                    // happens, and errors are only logged.
+                    Site foundSite = manager.Sites.FirstOrDefault(s => s.Name == "Default Web Site");
+                    if (foundSite != null)
+                    {
+                        foundSite.Stop();
+                    }
                 }
             }
             catch (Exception err)
@@ -187,12 +188,13 @@ namespace BelraBex.Core.util
         {
             try
             {
-                ServerManager manager = new ServerManager();
-
-                Site foundSite = manager.Sites.FirstOrDefault(s => s.Name == "Default Web Site");
-                if (foundSite != null)
+                using (ServerManager manager = new ServerManager())
                 {
-                    foundSite.Start();
+                    Site foundSite = manager.Sites.FirstOrDefault(s => s.Name == "Default Web Site");
+                    if (foundSite != null)
+                    {
+                        foundSite.Start();
+                    }
                 }
             }
             catch (Exception err)
@@ -211,12 +213,13 @@ namespace BelraBex.Core.util
             ObjectState state = ObjectState.Unknown;
             try
             {
-                ServerManager manager = new ServerManager();
-
-                Site foundSite = manager.Sites.FirstOrDefault(s => s.Name == "Default Web Site");
-                if (foundSite != null)
+                using (ServerManager manager = new ServerManager())
                 {
-                    state = foundSite.State;
+                    Site foundSite = manager.Sites.FirstOrDefault(s => s.Name == "Default Web Site");
+                    if (foundSite != null)
+                    {
+                        state = foundSite.State;
+                    }
                 }
             }
             catch (Exception err)
@@ -234,6 +237,7 @@ namespace BelraBex.Core.util
         public static void ManageAppPoolRun(string appPoolName,string method,IProgress<string> progress = null)
         {
             DirectoryEntry iisAppPool = null;
+            DirectoryEntry appPool = null;
             string progressInfo = "";
             try
             {
@@ -261,7 +265,7 @@ namespace BelraBex.Core.util
 
                 // If no pool has this name, Find throws and the failure is reported through
                 // progress.
-                DirectoryEntry appPool = iisAppPool.Children.Find(appPoolName, "IIsApplicationPool");
+                appPool = iisAppPool.Children.Find(appPoolName, "IIsApplicationPool");
 
                 progressInfo = "查找应用程序池【" + appPoolName + "】完成！";
                 HWProgressUtil.Report(progress, progressInfo);
@@ -286,6 +290,10 @@ namespace BelraBex.Core.util
             }
             finally
             {
+                if(appPool!=null)
+                {
+                    appPool.Close();
+                }
                 if(iisAppPool!=null)
                 {
                     iisAppPool.Close();

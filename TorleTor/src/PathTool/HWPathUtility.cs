@@ -380,13 +380,13 @@ namespace TorleTor.PathTool
                 //添加Users用户组的访问权限规则 完全控制权限
                 InheritanceFlags inherits = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
                 // The group is resolved by the account name "Users".
-                FileSystemAccessRule everyoneFileSystemAccessRule = new FileSystemAccessRule("Users", FileSystemRights.FullControl, inherits, PropagationFlags.None, AccessControlType.Allow);
+                FileSystemAccessRule usersFileSystemAccessRule = new FileSystemAccessRule("Users", FileSystemRights.FullControl, inherits, PropagationFlags.None, AccessControlType.Allow);
 
                 //将上面的控制规则添加至文件夹的安全控制中
                 bool isModified = false;
                 // Add merges this rule with the existing entries instead of replacing the access
                 // list.
-                dirSecurity.ModifyAccessRule(AccessControlModification.Add, everyoneFileSystemAccessRule, out isModified);
+                dirSecurity.ModifyAccessRule(AccessControlModification.Add, usersFileSystemAccessRule, out isModified);
 
                 //将修改过的访问权限控制列表写入文件夹
                 dir.SetAccessControl(dirSecurity);

@@ -65,10 +65,10 @@ namespace TorleTor.RevitTool
         public static List<string> GetAllCADVersion()
         {
             List<string> allVersion = new List<string>();
-            List<string> versionsOfUserRegisty = GetAllCADVersion("SOFTWARE\\Autodesk\\AutoCAD");
-            if (versionsOfUserRegisty != null && versionsOfUserRegisty.Count > 0)
+            List<string> versionsOfNativeRegistry = GetAllCADVersion("SOFTWARE\\Autodesk\\AutoCAD");
+            if (versionsOfNativeRegistry != null && versionsOfNativeRegistry.Count > 0)
             {
-                allVersion.AddRange(versionsOfUserRegisty);
+                allVersion.AddRange(versionsOfNativeRegistry);
             }
             List<string> versions = GetAllCADVersion("SOFTWARE\\Wow6432Node\\Autodesk\\AutoCAD");
             if (versions != null && versions.Count > 0)
@@ -126,9 +126,9 @@ namespace TorleTor.RevitTool
                     RegistryKey keyLanguage = Registry.LocalMachine.OpenSubKey(keyLanguageFullPath);
                     if (keyLanguage != null)
                     {
-                        string strRevitDir = (string)keyLanguage.GetValue("AcadLocation");
+                        string strAcadLocation = (string)keyLanguage.GetValue("AcadLocation");
                         // AcadLocation may be absent, in which case null is added to the list.
-                        allVersion.Add(strRevitDir);
+                        allVersion.Add(strAcadLocation);
                         keyLanguage.Close();
                     }
                 }

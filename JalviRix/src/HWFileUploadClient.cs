@@ -79,13 +79,13 @@ namespace JalviRix
             }
 
             // This value is always replaced by the parse below, or the method throws.
-            HWFileStorageType fileStorageType1 = HWFileStorageType.QiNiu;
+            HWFileStorageType fileStorageType = HWFileStorageType.QiNiu;
             //string转enum
             try
             {
                 // The parse is case-sensitive. A numeric string such as "99" also parses, to a
                 // value with no named member, and falls to the default branch.
-                fileStorageType1 = (HWFileStorageType)Enum.Parse(typeof(HWFileStorageType), storageType);
+                fileStorageType = (HWFileStorageType)Enum.Parse(typeof(HWFileStorageType), storageType);
             }
             catch (Exception e)
             {
@@ -95,7 +95,7 @@ namespace JalviRix
 
 
             logger.Info("--------------上传文件实现里获取到的文件存储类型参数取值为：【" + storageType + "】");
-            switch (fileStorageType1)
+            switch (fileStorageType)
             {
                 //上传到本地云结点
                 case HWFileStorageType.GaltariaLocal:
@@ -122,9 +122,9 @@ namespace JalviRix
                 #endregion
                 // Any parsed value other than the two members handled above ends here.
                 default:
-                    String filesotageType = "不支持的存储方式！";
-                    logger.Error(filesotageType);
-                    throw new Exception(filesotageType);
+                    String msg = "不支持的存储方式！";
+                    logger.Error(msg);
+                    throw new Exception(msg);
             }
 
 

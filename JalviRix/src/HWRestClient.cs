@@ -27,7 +27,7 @@ namespace JalviRix
             restRequest.Method = RestSharp.Method.GET;
             // Defaults used wherever no NetParam is given: 10000 for both request and response
             // timeout and 2 for the retry count.
-            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, restRequest, 10000, 10000, 2);
+            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, restRequest, HWRestExecutor.REQUEST_TIMEOUT, HWRestExecutor.RESPONSE_TIMEOUT, HWRestExecutor.REQUEST_RETRY_TIME);
         }
 
         public T ExecuteGet4Json<T>(string serverDomainName, string resource4URI, NetParam netParam, params Placeholder[] placeholders4URI) where T : new()
@@ -37,7 +37,7 @@ namespace JalviRix
             // A null NetParam falls back to the same defaults as the overload without it.
             if (netParam == null)
             {
-                return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, restRequest, 10000, 10000, 2);
+                return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, restRequest, HWRestExecutor.REQUEST_TIMEOUT, HWRestExecutor.RESPONSE_TIMEOUT, HWRestExecutor.REQUEST_RETRY_TIME);
             }
             else
             {
@@ -61,7 +61,7 @@ namespace JalviRix
         {
             var restRequest = HWRestExecutor.initRestRequest(serverDomainName, resource4URI, placeholders4URI);
             restRequest.Method = RestSharp.Method.DELETE;
-            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, restRequest, 10000, 10000, 2);
+            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, restRequest, HWRestExecutor.REQUEST_TIMEOUT, HWRestExecutor.RESPONSE_TIMEOUT, HWRestExecutor.REQUEST_RETRY_TIME);
         }
 
         public Task<T> ExecuteDelete4JsonAsync<T>(string serverDomainName, string resource4URI, params Placeholder[] placeholders4URI) where T : new()
@@ -96,7 +96,7 @@ namespace JalviRix
                 restRequest.AddParameter("application/json;charset=UTF-8", base64EncodedRequestBody, RestSharp.ParameterType.RequestBody);
             }
 
-            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, restRequest, 10000, 10000, 2);
+            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, restRequest, HWRestExecutor.REQUEST_TIMEOUT, HWRestExecutor.RESPONSE_TIMEOUT, HWRestExecutor.REQUEST_RETRY_TIME);
         }
 
         /// <summary>
@@ -124,7 +124,7 @@ namespace JalviRix
 
             if (netParam == null)
             {
-                return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, restRequest, 10000, 10000, 2);
+                return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, restRequest, HWRestExecutor.REQUEST_TIMEOUT, HWRestExecutor.RESPONSE_TIMEOUT, HWRestExecutor.REQUEST_RETRY_TIME);
             }
             else
             {
@@ -164,7 +164,7 @@ namespace JalviRix
                 restRequest.AddParameter("application/json;charset=UTF-8", base64EncodedRequestBody, RestSharp.ParameterType.RequestBody);
             }
 
-            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, restRequest, 10000, 10000, 2);
+            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, restRequest, HWRestExecutor.REQUEST_TIMEOUT, HWRestExecutor.RESPONSE_TIMEOUT, HWRestExecutor.REQUEST_RETRY_TIME);
         }
 
         public Task<T> ExecutePut4JsonAsync<T>(string serverDomainName, Object obj4RequestBody, string resource4URI, params Placeholder[] placeholders4URI) where T : new()
@@ -178,7 +178,7 @@ namespace JalviRix
         /// </summary>
         public T Execute<T>(string serverDomainName, RestSharp.RestRequest request) where T : new()
         {
-            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, 10000, 10000, 2);
+            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, HWRestExecutor.REQUEST_TIMEOUT, HWRestExecutor.RESPONSE_TIMEOUT, HWRestExecutor.REQUEST_RETRY_TIME);
         }
 
         public Task<T> ExecuteAsync<T>(string serverDomainName, RestSharp.RestRequest request) where T : new()

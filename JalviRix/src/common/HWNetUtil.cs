@@ -22,8 +22,7 @@ namespace JalviRix.common
         public static bool isConnected()
         {
             int flags = 0;
-            bool bol = InternetGetConnectedState(out flags, 0);
-            return bol;
+            return InternetGetConnectedState(out flags, 0);
         }
 
         /// <summary>

@@ -61,12 +61,12 @@ namespace JalviRix.common
 
             int pubKeyStrLength = pubKeyStr.Length;
 
-            int baifenzhi50 = pubKeyStrLength / 2;
+            int middlePos = pubKeyStrLength / 2;
 
             // The single-string Add form needs the "name:value" shape, with no space after the
             // colon, so the marker letter becomes the first value character.
-            request.Headers.Add("X-C-Public:H" + pubKeyStr.Substring(0, baifenzhi50));
-            request.Headers.Add("X-C-Key:W" + pubKeyStr.Substring(baifenzhi50, pubKeyStrLength - baifenzhi50));
+            request.Headers.Add("X-C-Public:H" + pubKeyStr.Substring(0, middlePos));
+            request.Headers.Add("X-C-Key:W" + pubKeyStr.Substring(middlePos, pubKeyStrLength - middlePos));
             request.Headers.Add("X-C-RCode", JalviRix.core.rest.HWRestExecutor.HWREST_CLIENT_INSTANCE_ID);
             request.Headers.Add("X-Requested-With", "RestSharpHttpRequest");
             return request.GetResponse() as HttpWebResponse;

@@ -141,12 +141,12 @@ namespace JalviRix.common
                      Array.Copy(chunkData, 0, realChunk, 0, chunkDataLen);
 
                      //(2.2.2.3)计算文件快的二进制数sha1值
-                     byte[] desp = sha1(realChunk);
+                     byte[] chunkSha1 = sha1(realChunk);
 
                      //(2.2.2.4)把每一个文件快计算出的SHA1值，前后拼接起来。
-                     byte[] tmp = new byte[desp.Length + etagBinary.Length];
+                     byte[] tmp = new byte[chunkSha1.Length + etagBinary.Length];
                      Array.Copy(etagBinary, 0, tmp, 0, etagBinary.Length);
-                     Array.Copy(desp, 0, tmp, etagBinary.Length, desp.Length);
+                     Array.Copy(chunkSha1, 0, tmp, etagBinary.Length, chunkSha1.Length);
                      etagBinary = tmp;
                  }
 

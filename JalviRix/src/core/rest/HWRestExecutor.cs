@@ -39,10 +39,10 @@ namespace JalviRix.core.rest{
 		public static ConcurrentDictionary<String, String> serverDomainProtocolMap = new ConcurrentDictionary<String, String>();
 
 		//请求超时时间
-		private const  int REQUEST_TIMEOUT = 10000;
+		public const int REQUEST_TIMEOUT = 10000;
 
 		//请求响应超时时间
-		private const int RESPONSE_TIMEOUT = 10000;
+		public const int RESPONSE_TIMEOUT = 10000;
 
 
 		//请求重试次数

@@ -87,7 +87,7 @@ namespace JalviRix.core.upload
                 client.UploadProgressChanged += (sender, e) =>
                 {
                     Console.WriteLine("{0}    uploaded {1} of {2} bytes. {3} % complete...",
-                        (string) e.UserState, e.BytesSent, e.TotalBytesToSend, e.ProgressPercentage);
+                        e.UserState, e.BytesSent, e.TotalBytesToSend, e.ProgressPercentage);
                     fileUploadProgress.Message = "上传中...";
                     fileUploadProgress.ProgressPercentage = e.ProgressPercentage;
 

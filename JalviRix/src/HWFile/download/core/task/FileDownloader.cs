@@ -64,7 +64,7 @@ namespace HWFile.download.core.task
 					}
 				    log.Error("第" + j + "次请求失败，休眠" + j + "秒后继续重试。当前线程ID为：" + Thread.CurrentThread.ManagedThreadId);
                     //休眠j秒钟，再次连接
-                    System.Threading.Thread.Sleep(j * timeInterval2CalculateSpeed);
+                    System.Threading.Thread.Sleep(j * 1000);
                 }
                 if (!downloadResult)
                 {
@@ -215,7 +215,7 @@ namespace HWFile.download.core.task
                 inputStream = response.GetResponseStream();
                 byte[] buff = new byte[1024 * 10];
 
-                long secondsNumber4CalculateSpeed = 0;
+                long milliseconds4CalculateSpeed = 0;
                 long fileSize4downloaded4CalculateSpeed = 0;
                 long millisencondTimestamp0 = System.Environment.TickCount;
 
@@ -234,14 +234,14 @@ namespace HWFile.download.core.task
 
                     millisencondTimestamp1 = System.Environment.TickCount;
 
-                    secondsNumber4CalculateSpeed += (millisencondTimestamp1 - millisencondTimestamp0);
+                    milliseconds4CalculateSpeed += (millisencondTimestamp1 - millisencondTimestamp0);
                     fileSize4downloaded4CalculateSpeed += n;
                     //下载1KB耗费的时间是毫秒级的，需要进行转换成秒
-                    if (secondsNumber4CalculateSpeed >= timeInterval2CalculateSpeed)
+                    if (milliseconds4CalculateSpeed >= timeInterval2CalculateSpeed)
                     {
-                        long speed = fileSize4downloaded4CalculateSpeed / (secondsNumber4CalculateSpeed / 1000);
+                        long speed = fileSize4downloaded4CalculateSpeed / (milliseconds4CalculateSpeed / 1000);
                         long remainTime = speed > 0 ? (fileBasicInfo.FileSize - fileSize4downloaded) / speed : 0;
-                        secondsNumber4CalculateSpeed = 0;
+                        milliseconds4CalculateSpeed = 0;
                         fileSize4downloaded4CalculateSpeed = 0;
                         fileDownResult.speed = formatDownSpeed(speed);
                         fileDownResult.remainTime = formatDownRemainTime(remainTime);

@@ -1075,9 +1075,9 @@ namespace HWInstallProcess
                 DirectorySecurity dirSecurity = dir.GetAccessControl(AccessControlSections.All);
                 InheritanceFlags inherits = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
                 //程序目录里是可执行文件和插件，普通用户只给读取和执行权限，不能替换其中的文件
-                FileSystemAccessRule everyoneFileSystemAccessRule = new FileSystemAccessRule("Users", FileSystemRights.ReadAndExecute, inherits, PropagationFlags.None, AccessControlType.Allow);
-                bool olde;
-                dirSecurity.ModifyAccessRule(AccessControlModification.Add, everyoneFileSystemAccessRule, out olde);
+                FileSystemAccessRule usersFileSystemAccessRule = new FileSystemAccessRule("Users", FileSystemRights.ReadAndExecute, inherits, PropagationFlags.None, AccessControlType.Allow);
+                bool isModified;
+                dirSecurity.ModifyAccessRule(AccessControlModification.Add, usersFileSystemAccessRule, out isModified);
                 dir.SetAccessControl(dirSecurity);
             }
             catch (Exception)

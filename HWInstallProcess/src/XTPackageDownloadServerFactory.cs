@@ -81,7 +81,7 @@ namespace HWInstallProcess
         #region XTClientDownloadService
 
         /// <summary>
-        ///     示例实现1：下载控件或客户端；线程不安全
+        ///     下载控件或客户端；线程不安全
         /// </summary>
         private class XTClientDownloadService : IProductPackageDownload
         {
@@ -95,7 +95,7 @@ namespace HWInstallProcess
                 // An empty version string asks for the latest release; "64" selects the x64
                 // package.
                 _xtClientPackageInfo =
-                    ProductPackageDownloadUtils.Instance.Proxy.GetSoftPublishVersion(XTClientID, "", "64", userId);
+                    ProductPackageDownloadUtils.Instance.Proxy.GetSoftPublishVersion(XTClientID, ProductPackageDownloadUtils.LastVersion, ProductPackageDownloadUtils.OperatingSystemX64, userId);
                 _xtClientFileInfo = ProductPackageDownloadUtils.Instance.GetFileBasicInfo(_xtClientPackageInfo);
                 ProductSize = _xtClientPackageInfo.fileSize;
                 Comment = _xtClientPackageInfo.content;
@@ -171,19 +171,19 @@ namespace HWInstallProcess
                 var sProductVersion = $"{iRevitServerVersion}.0.0";
                 _xtRevitServerPackageInfo =
                     ProductPackageDownloadUtils.Instance.Proxy.GetSoftPublishVersion(
-                        XTRevitServerID, sProductVersion, "64", userId);
+                        XTRevitServerID, sProductVersion, ProductPackageDownloadUtils.OperatingSystemX64, userId);
                 _xtRevitServerFileInfo =
                     ProductPackageDownloadUtils.Instance.GetFileBasicInfo(_xtRevitServerPackageInfo);
 
                 _xtRevitServerControlPackageInfo =
                     ProductPackageDownloadUtils.Instance.Proxy.GetSoftPublishVersion(
-                        ControlModuleProductID, "", "64", userId);
+                        ControlModuleProductID, ProductPackageDownloadUtils.LastVersion, ProductPackageDownloadUtils.OperatingSystemX64, userId);
                 _xtRevitServerControlFileInfo =
                     ProductPackageDownloadUtils.Instance.GetFileBasicInfo(_xtRevitServerControlPackageInfo);
 
                 _xtRevitServerMgrPackageInfo =
                     ProductPackageDownloadUtils.Instance.Proxy.GetSoftPublishVersion(
-                        XTRevitServerModelMgrID, "", "64", userId);
+                        XTRevitServerModelMgrID, ProductPackageDownloadUtils.LastVersion, ProductPackageDownloadUtils.OperatingSystemX64, userId);
                 _xtRevitServerMgrFileInfo =
                     ProductPackageDownloadUtils.Instance.GetFileBasicInfo(_xtRevitServerMgrPackageInfo);
 
@@ -276,7 +276,7 @@ namespace HWInstallProcess
             {
                 _xtModelServerMgrPackageInfo =
                     ProductPackageDownloadUtils.Instance.Proxy.GetSoftPublishVersion(
-                        XTRevitServerModelMgrID, "", "64", userId);
+                        XTRevitServerModelMgrID, ProductPackageDownloadUtils.LastVersion, ProductPackageDownloadUtils.OperatingSystemX64, userId);
                 _xtModelServerMgrFileInfo =
                     ProductPackageDownloadUtils.Instance.GetFileBasicInfo(_xtModelServerMgrPackageInfo);
                 ProductSize = _xtModelServerMgrPackageInfo.fileSize;
@@ -330,7 +330,7 @@ namespace HWInstallProcess
                 XTModelControlID = ProductPackageDownloadUtils.Instance.GetModelControlProductID(iRevitServer);
                 _xtModelControlPackageInfo =
                     ProductPackageDownloadUtils.Instance.Proxy.GetSoftPublishVersion(
-                        XTModelControlID, "", "64", userId);
+                        XTModelControlID, ProductPackageDownloadUtils.LastVersion, ProductPackageDownloadUtils.OperatingSystemX64, userId);
                 _xtModelControlFileInfo =
                     ProductPackageDownloadUtils.Instance.GetFileBasicInfo(_xtModelControlPackageInfo);
                 ProductSize = _xtModelControlPackageInfo.fileSize;
@@ -354,14 +354,14 @@ namespace HWInstallProcess
                             DownloadEvent.Invoke(fileDownResult.fileSize4HasDownloaded, fileDownResult.speed);
                     });
                 var dir = Path.GetTempPath();
-                var xtModelServerMgrLocalPath = Path.Combine(dir, _xtModelControlFileInfo.Filename);
+                var xtModelControlLocalPath = Path.Combine(dir, _xtModelControlFileInfo.Filename);
                 if (!await HWFileDownloadClient.getInstance().DownAsync(_xtModelControlFileInfo,
-                    xtModelServerMgrLocalPath, progress, ProductPackageDownloadUtils.Instance.Token))
+                    xtModelControlLocalPath, progress, ProductPackageDownloadUtils.Instance.Token))
                     throw new Exception("下载 控制模块 失败!");
                 return new List<Tuple<int, SoftPublishVersionInfo, string>>
                 {
                     new Tuple<int, SoftPublishVersionInfo, string>(XTModelControlID, _xtModelControlPackageInfo,
-                        xtModelServerMgrLocalPath)
+                        xtModelControlLocalPath)
                 };
             }
 

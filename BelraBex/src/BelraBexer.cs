@@ -209,11 +209,11 @@ namespace BelraBex
             #region 清理revit server安装日志文件
             //清理revit server安装日志文件
             string revitServerSetupMainWinTitle = HWSetupWindow.GetRevitServerSetupMainWinTitleInSetupINI(installParam.setupExePath);
-            int year = revitServerSetupMainWinTitle.Length;
+            int titleLength = revitServerSetupMainWinTitle.Length;
             // Keeps the last four characters of the wizard title as the year. For a title ending
             // in "2019" this gives "2019", so the log is "Autodesk Revit Server 2019.log" in the
             // temp folder. A title shorter than four characters makes Substring throw.
-            string setupWinYear = revitServerSetupMainWinTitle.Substring(year - 4);
+            string setupWinYear = revitServerSetupMainWinTitle.Substring(titleLength - 4);
             string revitServerLogFileFullPath = Path.Combine(Path.GetTempPath(), "Autodesk Revit Server " +setupWinYear + ".log");
             try
             {
@@ -403,21 +403,21 @@ namespace BelraBex
         /// <returns>是否有windows动作需要等待重启</returns>
         public static bool HaveWindowsUpdates2WaitReboot()
         {
-            bool s = false;
+            bool rebootRequired = false;
             try
             {
                 // Creates the COM object from the given CLSID and casts it to
                 // WUApiLib.SystemInformation. Any failure is logged and reported as no reboot
                 // needed.
                 WUApiLib.SystemInformation sysInfo = (WUApiLib.SystemInformation)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("C01B9BA0-BEA7-41BA-B604-D0A36F469133")));
-                s = sysInfo.RebootRequired;
-                logger.Info("当前是否有windows更新需要等着去重启系统：" + s);
+                rebootRequired = sysInfo.RebootRequired;
+                logger.Info("当前是否有windows更新需要等着去重启系统：" + rebootRequired);
             }
             catch (Exception e)
             {
                 logger.Error("获取是否需要重启电脑状态发生异常：", e);
             }
-            return s;
+            return rebootRequired;
         }
         #endregion
         #region 升级控制模块
@@ -527,7 +527,7 @@ namespace BelraBex
                     // Matches a child of the host panel by the "#32770" class and the current
                     // title. Before CheckAutoInstallRevitServerEnvironmentAndInit has run, the
                     // title is still the initial "".
-                    if ((HWWin32API.FindWindowEx((panel as Panel).Handle, IntPtr.Zero, revitServerSetupClass, revitServerSetupTitle)) != IntPtr.Zero)
+                    if ((HWWin32API.FindWindowEx(panel.Handle, IntPtr.Zero, revitServerSetupClass, revitServerSetupTitle)) != IntPtr.Zero)
                     {
                         return true;
                     }
@@ -553,8 +553,7 @@ namespace BelraBex
             {
                 try
                 {
-                    //WM_CLOSE
-                    HWWin32API.SendMessage(revitServerSetupPtr, 0x0010, IntPtr.Zero, "0");
+                    HWWin32API.SendMessage(revitServerSetupPtr, HWWin32API.WM_CLOSE, IntPtr.Zero, "0");
                 }
                 catch (Exception)
                 {
@@ -575,7 +574,7 @@ namespace BelraBex
             process.StartInfo = startinfo;
             process.Start();
             logger.Info("-----启动了revit server安装进程～");
-            revitServerSetupPtr = new IntPtr(0);
+            revitServerSetupPtr = IntPtr.Zero;
             int second2Wait = 0;
             // Polls every 10 ms and adds 10 to the counter, so the limit is 60 * 1000 = 60000
             // counted ms. Real elapsed time is longer, because each lookup also takes time. When
@@ -828,8 +827,8 @@ namespace BelraBex
                 logger.Info("----------------开始：拷贝模块文件----------------");
                 logger.Info("controllerModulePath:" + controllerModulePath);
                 string revitServerSetupMainWinTitle = HWSetupWindow.GetRevitServerSetupMainWinTitleInSetupINI(setupExePath);
-                int year = revitServerSetupMainWinTitle.Length;
-                string setupWinYear = revitServerSetupMainWinTitle.Substring(year - 4);
+                int titleLength = revitServerSetupMainWinTitle.Length;
+                string setupWinYear = revitServerSetupMainWinTitle.Substring(titleLength - 4);
                 List<string> fileList = GetFileList(controllerModulePath, new List<string>());
                 foreach (string itemFullPath in fileList)
                 {
@@ -882,13 +881,13 @@ namespace BelraBex
             try
             {
                 DirectoryInfo dir = new DirectoryInfo(path);
-                FileInfo[] fil = dir.GetFiles();
-                DirectoryInfo[] dii = dir.GetDirectories();
-                foreach (FileInfo f in fil)
+                FileInfo[] files = dir.GetFiles();
+                DirectoryInfo[] subDirs = dir.GetDirectories();
+                foreach (FileInfo f in files)
                 {
                     fileList.Add(f.FullName);//添加文件名  
                 }
-                foreach (DirectoryInfo d in dii)
+                foreach (DirectoryInfo d in subDirs)
                 {
                     // Recursion adds into the same list, so callers pass a new empty list. On an
                     // exception it logs and returns the files gathered so far.

@@ -102,14 +102,14 @@ namespace BelraBex
                         // <version>"; if that text is absent IndexOf returns -1, Substring throws,
                         // and this version is left out of the result.
                         int indx = physicalPath.IndexOf("Revit Server " + revitServerVersion_i);
-                        string pp1 = physicalPath.Substring(0, indx);
-                        pp1 = Path.Combine(pp1, "Revit Server " + revitServerVersion_i);
-                        installInfo.installPath = pp1;
+                        string revitServerInstallPath = physicalPath.Substring(0, indx);
+                        revitServerInstallPath = Path.Combine(revitServerInstallPath, "Revit Server " + revitServerVersion_i);
+                        installInfo.installPath = revitServerInstallPath;
                         // Model and cache paths come from two DataStorageService.config files
                         // under the install root; each is an empty string when its file cannot be
                         // read.
-                        installInfo.modelPath = ReadModelStoragePath(Path.Combine(pp1, "Services", "ModelService", "Config", "DataStorageService.config"));
-                        installInfo.cachePath = ReadModelStoragePath(Path.Combine(pp1, "Services", "AutoSyncService", "Config", "DataStorageService.config"));
+                        installInfo.modelPath = ReadModelStoragePath(Path.Combine(revitServerInstallPath, "Services", "ModelService", "Config", "DataStorageService.config"));
+                        installInfo.cachePath = ReadModelStoragePath(Path.Combine(revitServerInstallPath, "Services", "AutoSyncService", "Config", "DataStorageService.config"));
 
                         HWComputerBasicInfo revitServerComputerInfo = new HWComputerBasicInfo();
                         revitServerComputerInfo.computerName = Dns.GetHostName();
@@ -128,8 +128,8 @@ namespace BelraBex
                         revitServerComputerInfo.ip = HWEnvironmentUtil.GetLocalIP();
                         installInfo.revitServerComputerInfo = revitServerComputerInfo;
 
-                        installInfo.controlModuleVersion = HWRevitServerControlModuleUtil.GetVersion(pp1);
-                        installInfo.native = IsNativeRevitServer(pp1);
+                        installInfo.controlModuleVersion = HWRevitServerControlModuleUtil.GetVersion(revitServerInstallPath);
+                        installInfo.native = IsNativeRevitServer(revitServerInstallPath);
                         result.Add(revitServerVersion_i, installInfo);
                     }
                     catch (Exception ex)

@@ -85,9 +85,9 @@ namespace BelraBex.Core {
                     StringBuilder sb = new StringBuilder();
                     foreach (DismPackage package in packages) {
                         string packageName = package.PackageName;
-                        DismPackageInfo bag = DismApi.GetPackageInfoByName(session, packageName);
-                        DismFeatureCollection bagFeatures = bag.Features;
-                        foreach (DismFeature feature in bagFeatures) {
+                        DismPackageInfo packageInfo = DismApi.GetPackageInfoByName(session, packageName);
+                        DismFeatureCollection packageFeatures = packageInfo.Features;
+                        foreach (DismFeature feature in packageFeatures) {
                             // This is an exact, case-sensitive match against the name array,
                             // unlike the lower-cased substring test in HWCMDRunner.
                             if (_featureNameSet2RunRevitServer.Contains(feature.FeatureName)) {
@@ -154,9 +154,8 @@ namespace BelraBex.Core {
                         logger.Debug(msg);
                         return;
                     }
-                    foreach (var taskID in keySet) {
-                        String featureName = taskID;
-                        String pacakgeName = need2InstallFeatureMap[taskID];
+                    foreach (String featureName in keySet) {
+                        String pacakgeName = need2InstallFeatureMap[featureName];
                         try {
                             DismFeatureInfo finfo = DismApi.GetFeatureInfo(session, featureName);
                             String preState = finfo.FeatureState.ToString();

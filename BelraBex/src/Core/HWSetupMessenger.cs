@@ -33,28 +33,28 @@ namespace BelraBex.Core
             // this fixed order: host, accelerator, admin, cm, create vm.
             installListBoxwndh = HWWin32API.FindWindowEx(revitServerSetupWndh, IntPtr.Zero, childControlClass, null);
             //install host
-            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.VM_LBUTTONDOWN, IntPtr.Zero, "0");
-            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.VM_LBUTTONUP, IntPtr.Zero, "0");
+            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.WM_LBUTTONDOWN, IntPtr.Zero, "0");
+            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.WM_LBUTTONUP, IntPtr.Zero, "0");
             //get next child handle
             installListBoxwndh = HWWin32API.FindWindowEx(revitServerSetupWndh, installListBoxwndh, childControlClass, null);
             //install accelerator
-            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.VM_LBUTTONDOWN, IntPtr.Zero, "0");
-            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.VM_LBUTTONUP, IntPtr.Zero, "0");
+            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.WM_LBUTTONDOWN, IntPtr.Zero, "0");
+            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.WM_LBUTTONUP, IntPtr.Zero, "0");
             //get next child handle
             installListBoxwndh = HWWin32API.FindWindowEx(revitServerSetupWndh, installListBoxwndh, childControlClass, null);
             //install admin
-            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.VM_LBUTTONDOWN, IntPtr.Zero, "0");
-            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.VM_LBUTTONUP, IntPtr.Zero, "0");
+            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.WM_LBUTTONDOWN, IntPtr.Zero, "0");
+            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.WM_LBUTTONUP, IntPtr.Zero, "0");
             //get next child handle
             installListBoxwndh = HWWin32API.FindWindowEx(revitServerSetupWndh, installListBoxwndh, childControlClass, null);
             //install cm
-            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.VM_LBUTTONDOWN, IntPtr.Zero, "0");
-            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.VM_LBUTTONUP, IntPtr.Zero, "0");
+            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.WM_LBUTTONDOWN, IntPtr.Zero, "0");
+            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.WM_LBUTTONUP, IntPtr.Zero, "0");
             //get next child handle
             installListBoxwndh = HWWin32API.FindWindowEx(revitServerSetupWndh, installListBoxwndh, childControlClass, null);
             //install create vm
-            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.VM_LBUTTONDOWN, IntPtr.Zero, "0");
-            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.VM_LBUTTONUP, IntPtr.Zero, "0");
+            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.WM_LBUTTONDOWN, IntPtr.Zero, "0");
+            HWWin32API.SendMessage(installListBoxwndh, HWWin32API.WM_LBUTTONUP, IntPtr.Zero, "0");
         }
 
         /// <summary>
@@ -80,10 +80,10 @@ namespace BelraBex.Core
             // Down and up are posted asynchronously, while BM_SETSTATE and BM_SETCHECK in between
             // are sent synchronously, so the pushed and checked visual state is set before the
             // queued click is handled.
-            HWWin32API.PostMessage(controlWndh, HWWin32API.VM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
+            HWWin32API.PostMessage(controlWndh, HWWin32API.WM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
             HWWin32API.SendMessage(controlWndh, HWWin32API.BM_SETSTATE, new IntPtr(1), "0");
             HWWin32API.SendMessage(controlWndh, HWWin32API.BM_SETCHECK, new IntPtr(1), "0");
-            HWWin32API.PostMessage(controlWndh, HWWin32API.VM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
+            HWWin32API.PostMessage(controlWndh, HWWin32API.WM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
 
             //2, next step button
             string childControlClass2 = "Button";
@@ -116,9 +116,9 @@ namespace BelraBex.Core
             IntPtr controlWndh2 = HWWin32API.FindWindowEx(revitServerSetupWndh, IntPtr.Zero, childControlClass2, childControlText2);
             // Posted down, synchronous pressed state, then posted up, which mirrors the click
             // sequence used on the accept button.
-            HWWin32API.PostMessage(controlWndh2, HWWin32API.VM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
+            HWWin32API.PostMessage(controlWndh2, HWWin32API.WM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
             HWWin32API.SendMessage(controlWndh2, HWWin32API.BM_SETSTATE, new IntPtr(1), "0");
-            HWWin32API.PostMessage(controlWndh2, HWWin32API.VM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
+            HWWin32API.PostMessage(controlWndh2, HWWin32API.WM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
         }
 
         /// <summary>
@@ -153,28 +153,28 @@ namespace BelraBex.Core
             IntPtr revitServerSetupWndh = HWWin32API.FindWindowEx(revitServerSetupParentWndh, IntPtr.Zero, revitServerSetupClass, revitServerSetupTitle);
             // An empty window name matches only children whose title is empty, and a null class
             // matches any class; this is how the untitled panel containers are counted.
-            string childControlClass = "";
+            string childControlTitle = "";
             //get server role setting window handle
-            IntPtr controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, IntPtr.Zero, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
+            IntPtr controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, IntPtr.Zero, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
 
             //click to unfold the setting window,then we send message to control window to do mocker choose
             IntPtr childControlWndh = HWWin32API.FindWindowEx(controlWndh, IntPtr.Zero, null, null);
             // The first child of the container is clicked to expand the detailed settings before
             // its inner controls are searched.
-            HWWin32API.PostMessage(childControlWndh, HWWin32API.VM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
-            HWWin32API.PostMessage(childControlWndh, HWWin32API.VM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
+            HWWin32API.PostMessage(childControlWndh, HWWin32API.WM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
+            HWWin32API.PostMessage(childControlWndh, HWWin32API.WM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
 
             // Three more sibling steps reach the fourth child, whose first child holds the role
             // checkboxes.
@@ -186,9 +186,9 @@ namespace BelraBex.Core
             //取消安装主机角色：只有勾选着（BM_GETCHECK为1）才点击，没勾选时点击反而会勾选上
             if (HWWin32API.SendMessage(hostControlWndh, HWWin32API.BM_GETCHECK, new IntPtr(0), "0") == 1)
             {
-                HWWin32API.PostMessage(hostControlWndh, HWWin32API.VM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
+                HWWin32API.PostMessage(hostControlWndh, HWWin32API.WM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
                 HWWin32API.SendMessage(hostControlWndh, HWWin32API.BM_SETSTATE, new IntPtr(1), "0");
-                HWWin32API.PostMessage(hostControlWndh, HWWin32API.VM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
+                HWWin32API.PostMessage(hostControlWndh, HWWin32API.WM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
             }
         }
 
@@ -205,28 +205,28 @@ namespace BelraBex.Core
 
             // Same thirteen-step walk over untitled children as SendUnfoldSettingWindowMessage;
             // both must change together if the installer layout changes.
-            string childControlClass = "";
+            string childControlTitle = "";
             //获取角色选择（主机/加速器/管理员/群集管理器）界面容器的句柄
-            IntPtr controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, IntPtr.Zero, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
+            IntPtr controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, IntPtr.Zero, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
 
             //展示详情界面的这个按钮
             IntPtr childControlWndh = HWWin32API.FindWindowEx(controlWndh, IntPtr.Zero, null, null);
             // Clicking the first child expands the detail view; the role checkboxes are searched
             // only after this click is posted.
-            HWWin32API.PostMessage(childControlWndh, HWWin32API.VM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
-            HWWin32API.PostMessage(childControlWndh, HWWin32API.VM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
+            HWWin32API.PostMessage(childControlWndh, HWWin32API.WM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
+            HWWin32API.PostMessage(childControlWndh, HWWin32API.WM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
 
             childControlWndh = HWWin32API.FindWindowEx(controlWndh, childControlWndh, null, null);
             childControlWndh = HWWin32API.FindWindowEx(controlWndh, childControlWndh, null, null);
@@ -261,9 +261,9 @@ namespace BelraBex.Core
                 // Host is requested but unchecked, so one click checks it.
                 if (ret == 0)
                 {
-                    HWWin32API.PostMessage(hostControlWndh, HWWin32API.VM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
+                    HWWin32API.PostMessage(hostControlWndh, HWWin32API.WM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
                     HWWin32API.SendMessage(hostControlWndh, HWWin32API.BM_SETSTATE, new IntPtr(1), "0");
-                    HWWin32API.PostMessage(hostControlWndh, HWWin32API.VM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
+                    HWWin32API.PostMessage(hostControlWndh, HWWin32API.WM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
                 }
             }
             else
@@ -272,9 +272,9 @@ namespace BelraBex.Core
                 // reset with 0 instead of 1.
                 if (ret == 1)
                 {
-                    HWWin32API.PostMessage(hostControlWndh, HWWin32API.VM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
+                    HWWin32API.PostMessage(hostControlWndh, HWWin32API.WM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
                     HWWin32API.SendMessage(hostControlWndh, HWWin32API.BM_SETSTATE, new IntPtr(0), "0");
-                    HWWin32API.PostMessage(hostControlWndh, HWWin32API.VM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
+                    HWWin32API.PostMessage(hostControlWndh, HWWin32API.WM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
                 }
             }
         }
@@ -303,18 +303,18 @@ namespace BelraBex.Core
             {
                 if (ret == 0)
                 {
-                    HWWin32API.PostMessage(acceleratorControlWndh,HWWin32API.VM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
+                    HWWin32API.PostMessage(acceleratorControlWndh,HWWin32API.WM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
                     HWWin32API.SendMessage(acceleratorControlWndh, HWWin32API.BM_SETSTATE, new IntPtr(1), "0");
-                    HWWin32API.PostMessage(acceleratorControlWndh,HWWin32API.VM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
+                    HWWin32API.PostMessage(acceleratorControlWndh,HWWin32API.WM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
                 }
             }
             else
             {
                 if (ret == 1)
                 {
-                    HWWin32API.PostMessage(acceleratorControlWndh,HWWin32API.VM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
+                    HWWin32API.PostMessage(acceleratorControlWndh,HWWin32API.WM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
                     HWWin32API.SendMessage(acceleratorControlWndh, HWWin32API.BM_SETSTATE, new IntPtr(0), "0");
-                    HWWin32API.PostMessage(acceleratorControlWndh ,HWWin32API.VM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
+                    HWWin32API.PostMessage(acceleratorControlWndh ,HWWin32API.WM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
                 }
             }
         }
@@ -343,18 +343,18 @@ namespace BelraBex.Core
             {
                 if (ret == 0)
                 {
-                    HWWin32API.PostMessage(adminControlWndh, HWWin32API.VM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
+                    HWWin32API.PostMessage(adminControlWndh, HWWin32API.WM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
                     HWWin32API.SendMessage(adminControlWndh, HWWin32API.BM_SETSTATE, new IntPtr(1), "0");
-                    HWWin32API.PostMessage(adminControlWndh, HWWin32API.VM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
+                    HWWin32API.PostMessage(adminControlWndh, HWWin32API.WM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
                 }
             }
             else
             {
                 if (ret == 1)
                 {
-                    HWWin32API.PostMessage(adminControlWndh, HWWin32API.VM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
+                    HWWin32API.PostMessage(adminControlWndh, HWWin32API.WM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
                     HWWin32API.SendMessage(adminControlWndh, HWWin32API.BM_SETSTATE, new IntPtr(0), "0");
-                    HWWin32API.PostMessage(adminControlWndh, HWWin32API.VM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
+                    HWWin32API.PostMessage(adminControlWndh, HWWin32API.WM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
                 }
             }
         }
@@ -370,26 +370,26 @@ namespace BelraBex.Core
             //获取IntPtr revit server setup窗口
             IntPtr revitServerSetupWndh = HWWin32API.FindWindowEx(revitServerSetupParentWndh, IntPtr.Zero, revitServerSetupClass, revitServerSetupTitle);
             //get the data store setting panel container's handle
-            string childControlClass = "";
+            string childControlTitle = "";
             // The data-store page uses the same thirteen untitled-child walk and expand click as
             // the role page.
-            IntPtr controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, IntPtr.Zero, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
-            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlClass);
+            IntPtr controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, IntPtr.Zero, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
+            controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, controlWndh, null, childControlTitle);
 
             IntPtr childControlWndh = HWWin32API.FindWindowEx(controlWndh, IntPtr.Zero, null, null);
-            HWWin32API.PostMessage(childControlWndh, HWWin32API.VM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
-            HWWin32API.PostMessage(childControlWndh, HWWin32API.VM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
+            HWWin32API.PostMessage(childControlWndh, HWWin32API.WM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
+            HWWin32API.PostMessage(childControlWndh, HWWin32API.WM_LBUTTONUP, IntPtr.Zero, IntPtr.Zero);
 
             childControlWndh = HWWin32API.FindWindowEx(controlWndh, childControlWndh, null, null);
             childControlWndh = HWWin32API.FindWindowEx(controlWndh, childControlWndh, null, null);
@@ -448,9 +448,9 @@ namespace BelraBex.Core
             string childControlText = "安装";
             IntPtr controlWndh = HWWin32API.FindWindowEx(revitServerSetupWndh, IntPtr.Zero, childControlClass, childControlText);
             //do install   
-            HWWin32API.PostMessage(controlWndh, HWWin32API.VM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
+            HWWin32API.PostMessage(controlWndh, HWWin32API.WM_LBUTTONDOWN, new IntPtr(1), IntPtr.Zero);
             HWWin32API.SendMessage(controlWndh, HWWin32API.BM_SETSTATE, new IntPtr(1), "0");
-            HWWin32API.PostMessage(controlWndh, HWWin32API.VM_LBUTTONUP, new IntPtr(0), IntPtr.Zero);
+            HWWin32API.PostMessage(controlWndh, HWWin32API.WM_LBUTTONUP, new IntPtr(0), IntPtr.Zero);
         }
         #endregion
 

@@ -127,11 +127,11 @@ namespace BelraBex.Core {
             Task.Run(() => {
                 /// 等待2s后关闭MessageBox窗口
                 System.Threading.Thread.Sleep(MessageBoxLifeCycle4Millisecond);
-                // #32770 is the dialog window class used by message boxes, and 0x0010 is WM_CLOSE.
+                // #32770 is the dialog window class used by message boxes.
                 // The lookup goes by title alone, so another dialog with the same title could be
                 // closed instead.
                 IntPtr messageBoxhWnd = HWWin32API.FindWindow("#32770", winTitle);
-                HWWin32API.SendMessage(messageBoxhWnd, 0x0010, IntPtr.Zero, "0");
+                HWWin32API.SendMessage(messageBoxhWnd, HWWin32API.WM_CLOSE, IntPtr.Zero, "0");
             });
             /// 显示MessageBox
             MessageBox.Show(revitServerSetupParentWPFWindow, message, winTitle);

@@ -5,23 +5,22 @@ using System.Windows.Forms.Integration;
 namespace BelraBex.Core
 {
     /// <summary>
-    /// Thin P/Invoke wrappers and Win32 message constants used to drive the installer windows; the
-    /// VM_ prefix stands for the standard WM_ button messages.
+    /// Thin P/Invoke wrappers and Win32 message constants used to drive the installer windows.
     /// </summary>
     public class HWWin32API
     {
         /// <summary>
-        /// 245 is 0xF5, the value of BM_CLICK; it is not used by the shown code.
+        /// Clicks a button (0xF5); not sent by this program.
         /// </summary>
-        public const int WM_CLICK = 245;
+        public const int BM_CLICK = 245;
         /// <summary>
         /// 按鍵按下
         /// </summary>
-        public const int VM_LBUTTONDOWN = 0x201;
+        public const int WM_LBUTTONDOWN = 0x201;
         /// <summary>
         /// 按鍵釋放
         /// </summary>
-        public const int VM_LBUTTONUP = 0x202;
+        public const int WM_LBUTTONUP = 0x202;
         /// <summary>
         /// 讀取控件文本信息的消息
         /// </summary>

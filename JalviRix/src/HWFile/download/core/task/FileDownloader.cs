@@ -430,8 +430,7 @@ namespace HWFile.download.core.task
             String strSpeed;
             if ((speed / 1024 / 1024) > 0)
             {
-                decimal num = Math.Round(((decimal)speed) / ((decimal)1024 * 1024), 2);
-                strSpeed = num.ToString() + "M/s";
+                strSpeed = Math.Round(((decimal)speed) / ((decimal)1024 * 1024), 2).ToString() + "M/s";
             }
             else
             {
@@ -445,13 +444,11 @@ namespace HWFile.download.core.task
             String strRemainTime;
             if ((remainTime / 60 / 60 / 24) > 0)
             {
-                decimal num = Math.Round(((decimal)remainTime) / ((decimal)60 * 60 * 24), 2);
-                strRemainTime = num.ToString() + "天";
+                strRemainTime = Math.Round(((decimal)remainTime) / ((decimal)60 * 60 * 24), 2).ToString() + "天";
             }
             else if ((remainTime / 60 / 60) > 0)
             {
-                decimal num = Math.Round(((decimal)remainTime) / ((decimal)60 * 60), 2);
-                strRemainTime = num.ToString() + "小时";
+                strRemainTime = Math.Round(((decimal)remainTime) / ((decimal)60 * 60), 2).ToString() + "小时";
             }
             else if ((remainTime / 60) > 0)
             {

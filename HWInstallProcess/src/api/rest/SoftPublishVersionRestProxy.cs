@@ -80,20 +80,18 @@ namespace HWInstallProcess.api.rest
                 new JalviRix.bean.Placeholder(){name="fileKey",value=fileKey}
             });
 
-            bool flag;
             if (result4ReturnString == null || string.IsNullOrEmpty(result4ReturnString.str))
             {
                 url4DownloadSoftFile = null;
-                flag = false;
+                return false;
 
             }
             else
             {
                 url4DownloadSoftFile = result4ReturnString.str;
-                flag = true;
+                return true;
 
             }
-            return flag;
         }
         #endregion
 
